@@ -1,0 +1,251 @@
+/*
+ * Represents one folder row in the sortable list: the folder image, the byte size with its cached
+ * display string, two dates, a status text and five count totals. compareNode orders two folder
+ * rows by a numeric column code. The name column uses the shell's natural string order, and the
+ * other listed columns compare their raw fields. getFieldStringByType gives a column's text, and
+ * for a folder only the name and size-string columns have any. FileSizeStr follows FileSize only
+ * when the size is set through the property.
+ */
+using System;
+using System.Runtime.InteropServices;
+namespace WordCount
+{
+	public class FolderNode : AbstractListItem
+	{
+        /// <summary>
+        /// StrCmpLogicalW compares the way Explorer sorts names and treats runs of digits as
+        /// numbers, so "dir2" sorts before "dir10".
+        /// </summary>
+        [DllImport("shlwapi.dll",CharSet=CharSet.Unicode)]
+        static extern int StrCmpLogicalW(string psz1, string psz2);
+
+
+        private string whofilePathName;
+		private long fileSize;
+		private string fileSizeStr;
+		private DateTime fileCreateDatetime;
+		private DateTime fileRevDatetime;
+		private string StatusText;
+		private System.Drawing.Image typeImage;
+        private int nonAsianWordCount;
+        private int asianWordCount;
+        private int totalWordCount;
+        private int characterCount;
+        private int pageCount;
+
+        /// <summary>
+        /// The create date starts at MaxValue and the revised date at MinValue. A row whose dates
+        /// were never set therefore sorts after every real date on the create column and before
+        /// every real date on the revised column.
+        /// </summary>
+        public FolderNode(string subdir) {
+			TypeImage = WordCount.Properties.Resources.folder;
+			fileCreateDatetime=DateTime.MaxValue;
+			fileRevDatetime=DateTime.MinValue;
+		}
+
+		public override string ToString() {
+			return WhofilePathName;
+		}
+        public System.Drawing.Image TypeImage
+        {
+            get
+            {
+                return typeImage;
+            }
+            set
+            {
+                typeImage = value;
+            }
+        }
+        public string WhofilePathName
+		{
+			get
+			{
+				return whofilePathName;
+			}
+			set
+			{
+				whofilePathName = value;
+			}
+		}
+		public long FileSize
+		{
+			get
+			{
+				return fileSize;
+			}
+
+			set
+			{
+				fileSize = value;
+				// The display string is rebuilt from the new byte count on every assignment, so
+				// the two size columns cannot drift apart.
+				FileSizeStr = Tools.CommonHelper.GetFileSize(fileSize);
+			}
+		}
+
+		public  DateTime FileCreateDatetime
+		{
+			get
+			{
+				return fileCreateDatetime;
+			}
+			set
+			{
+				fileCreateDatetime=value;
+			}
+		}
+        public int NonAsianWordCount
+        {
+            get { return nonAsianWordCount; }
+            set { nonAsianWordCount = value; }
+        }
+
+        public int AsianWordCount
+        {
+            get { return asianWordCount; }
+            set { asianWordCount = value; }
+        }
+
+        public int TotalWordCount
+        {
+            get { return totalWordCount; }
+            set { totalWordCount = value; }
+        }
+
+        public int CharacterCount
+        {
+            get { return characterCount; }
+            set { characterCount = value; }
+        }
+
+        public int PageCount
+        {
+            get { return pageCount; }
+            set { pageCount = value; }
+        }
+		public  DateTime FileRevDatetime
+		{
+			get
+			{
+				return fileRevDatetime;
+			}
+			set
+			{
+				fileRevDatetime=value;
+			}
+		}
+		public string StatusText1
+		{
+			get
+			{
+				return StatusText;
+			}
+			set
+			{
+				StatusText=value;
+			}
+		}
+
+		public  string FileSizeStr
+		{
+			get
+			{
+				return fileSizeStr;
+			}
+			set
+			{
+				fileSizeStr=value;
+			}
+		}
+
+		/// <summary>
+		/// A negative result means this row sorts first. An argument that is not a FolderNode, or a
+		/// column code not listed, returns 0, which means equal.
+		/// </summary>
+		public override int compareNode(AbstractListItem listNode, int sortColumnType)
+		{
+			if (listNode is FolderNode)
+			{
+				FolderNode node1 = (FolderNode)listNode;
+				switch(sortColumnType)
+				{
+					case 2:			// File name
+						return StrCmpLogicalW(this.WhofilePathName , node1.WhofilePathName);
+                    case 3:			// Description
+						return 1;
+					case 4:			// Size bytes
+						return fileSize.CompareTo(node1.fileSize);
+					// Column 5 shows the formatted string but sorts by the byte count, so sizes
+					// order numerically, not alphabetically by their text.
+					case 5:			// Size string
+						return fileSize.CompareTo(node1.fileSize);
+					case 6:			// Create time
+						return 0;
+					case 7:			// Create Date
+						return 1;
+					case 8:			// Create DateTime
+						return this.fileCreateDatetime.CompareTo(node1.fileCreateDatetime);
+					case 10:		// Revised Date
+						return fileRevDatetime.CompareTo(node1.fileRevDatetime);
+					case 11:		// Status
+						return StatusText.CompareTo(node1.StatusText);
+					case 12:		// page
+						return pageCount.CompareTo(node1.pageCount);
+					case 13:		// en
+						return nonAsianWordCount.CompareTo(node1.nonAsianWordCount);
+					case 14:		// zh
+						return asianWordCount.CompareTo(node1.asianWordCount);
+					case 15:		// 总字数
+						return totalWordCount.CompareTo(node1.totalWordCount);
+					case 16:		// 字符
+						return characterCount.CompareTo(node1.characterCount);
+				}
+			}
+			return 0;
+		}
+        /// <summary>
+        /// Empties the status and sets the character, Asian, page and total counts to zero before a
+        /// new count.
+        /// </summary>
+        public override void clearState()
+        {
+            StatusText1 = "";
+            CharacterCount = AsianWordCount = PageCount = TotalWordCount = 0;
+        }
+
+        /// <summary>
+        /// Empty for folders: it accepts the progress watcher but counts and reports nothing.
+        /// </summary>
+        public override void count(WordCount.Tools.Progressor<string> progressWatcher)
+        {
+        }
+		/// <summary>
+		/// Only code 2 (name) and code 5 (size string) return text. Every other code, the count
+		/// columns included, returns null.
+		/// </summary>
+		public override string getFieldStringByType(int filedType)
+		{
+			switch(filedType)
+			{
+				case 2: return WhofilePathName;
+				case 3: return null;
+				case 4: return  null;
+				case 5: return  FileSizeStr;
+				case 6: return  null;
+				case 7: return  null;
+				case 8: return  null;
+				case 10: return  null;
+				case 11: return  null;
+                case 12: return null;
+                case 13: return null;
+                case 14: return null;
+                case 15: return null;
+                case 16: return null;
+				default: return null;
+			}
+		}
+
+	}
+}

@@ -1,0 +1,60 @@
+using CommonTools;
+using System;
+using System.Drawing;
+using System.IO;
+using WordCount.Tools;
+
+namespace WordCount
+{
+    class ImageWordCounter: AbstractWordCounter
+    {
+
+        public override String extractContent(CountObject countObject, Progressor<String> progressWatcher)
+        {
+            if (!LicenseService.HasSenior() || !OcrSettings.HasSelectedVendor || !IniHelper.GetValue("COUNT_TYPE", "doOCR").Equals("yes"))
+            {
+                countObject.StatusText1 = "OCR 接口未开启，图片文字不计入统计";
+                progressWatcher.Report("OCR 接口未开启，图片文字不计入统计");
+                countObject.PageCount = 1;
+                return "";
+            }
+            String content = "";
+            FileStream FileStreamOneParam=null;
+            try
+            {
+                countObject.StatusText1 = "正在识别图片中的文字";
+                progressWatcher.Report("正在识别图片中的文字");               
+                FileStreamOneParam = new FileStream(countObject.WhofilePathName, FileMode.Open, FileAccess.Read);
+                Image img = Image.FromStream(FileStreamOneParam);
+                content = OcrManager.getInstance().doOCR(img, progressWatcher, countObject.WhofilePathName);
+                if (content!=null&&!content.Equals(""))
+                {
+                    countObject.OcrText = countObject.OcrText + content + "\n";
+                }
+                else
+                {
+                    countObject.StatusText1 = "图片中未扫描到文字";
+                    progressWatcher.Report("图片中未扫描到文字");
+                    System.Threading.Thread.Sleep(2000);
+                }
+                if (FileStreamOneParam != null)
+                {
+                    FileStreamOneParam.Close();
+                }                
+            }
+            catch (Exception)
+            {
+                if (FileStreamOneParam != null)
+                {
+                    FileStreamOneParam.Close();
+                }
+                countObject.StatusText1 = "文件可能正被别的程序编辑,已跳过";
+                progressWatcher.Report("文件可能正被别的程序编辑,已跳过");
+                content = "";
+                System.Threading.Thread.Sleep(2000);
+            }
+            countObject.PageCount = 1;
+            return content;
+        }
+    }
+}
