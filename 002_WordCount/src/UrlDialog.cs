@@ -179,7 +179,7 @@ namespace WordCount {
             if (CommonTools.UrlOpener.TryOpen(url, out way, out why)) {
                 // 系统默认浏览器没打开、退回其他浏览器成功的情况值得记一笔，便于事后排查
                 if (way != "系统关联") {
-                    Log.getInstance().record("系统默认浏览器打不开网址，已改用 " + way + " 打开：" + url, Log.LEVEL.ALERT);
+                    Log.getInstance().record("系统默认浏览器打不开网址，已改用 " + way + " 打开：" + url, Log.LEVEL.WARNING);
                 }
                 return;
             }

@@ -144,7 +144,7 @@ namespace WordCount
             if (words == null)
             {
                 error = ErrorText(root);
-                Log.getInstance().record("百度OCR(含位置):" + error, Log.LEVEL.error);
+                Log.getInstance().record("百度OCR(含位置):" + error, Log.LEVEL.ERROR);
                 return null;
             }
             var lines = new List<OcrLine>();
@@ -278,7 +278,7 @@ namespace WordCount
             if (tables == null)
             {
                 error = ErrorText(root);
-                Log.getInstance().record("百度表格识别:" + error, Log.LEVEL.error);
+                Log.getInstance().record("百度表格识别:" + error, Log.LEVEL.ERROR);
                 return null;
             }
 
@@ -347,7 +347,7 @@ namespace WordCount
                 error = code == "13301"
                     ? "有道表格识别失败（13301）：请在控制台确认应用已开通「表格识别」，或改用百度表格"
                     : "有道错误码 " + code;
-                Log.getInstance().record("有道表格识别:" + error, Log.LEVEL.error);
+                Log.getInstance().record("有道表格识别:" + error, Log.LEVEL.ERROR);
                 return null;
             }
 
@@ -585,7 +585,7 @@ namespace WordCount
             }
             catch (Exception e)
             {
-                Log.getInstance().record("YoudaoDemo_OCR:" + e.Message + ":" + e.Source, Log.LEVEL.error);
+                Log.getInstance().record("YoudaoDemo_OCR:" + e.Message + ":" + e.Source, Log.LEVEL.ERROR);
                 return null;
             }
 
@@ -642,7 +642,7 @@ namespace WordCount
             }
             catch (Exception e)
             {
-                Log.getInstance().record("YoudaoReal_OCR test:" + e.Message + ":" + e.Source, Log.LEVEL.error);
+                Log.getInstance().record("YoudaoReal_OCR test:" + e.Message + ":" + e.Source, Log.LEVEL.ERROR);
                 return false;
             }
         }
@@ -690,7 +690,7 @@ namespace WordCount
             catch (Exception e)
             {
                 error = e.Message;
-                Log.getInstance().record("YoudaoReal_OCR PostApi:" + e.Message + ":" + e.Source, Log.LEVEL.error);
+                Log.getInstance().record("YoudaoReal_OCR PostApi:" + e.Message + ":" + e.Source, Log.LEVEL.ERROR);
                 return null;
             }
         }
@@ -757,7 +757,7 @@ namespace WordCount
 
             catch (Exception e)
             {
-                Log.getInstance().record("YoudaoReal_OCR:" + e.Message + ":" + e.Source, Log.LEVEL.error);
+                Log.getInstance().record("YoudaoReal_OCR:" + e.Message + ":" + e.Source, Log.LEVEL.ERROR);
                 return null;
             }
         }
