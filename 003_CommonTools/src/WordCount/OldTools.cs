@@ -44,6 +44,13 @@ namespace WordCount
             void SetPath([MarshalAs(UnmanagedType.LPWStr)] string pszFile);
         }
 
+        // Shell 的 ShellLink COM 类（CLSID_ShellLink）
+        [ComImport]
+        [Guid("00021401-0000-0000-C000-000000000046")]
+        internal class ShellLink
+        {
+        }
+
         public static void creatShortcut(string filename, string description)
         {
             IShellLink sl = (IShellLink)new ShellLink();
