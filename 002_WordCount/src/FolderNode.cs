@@ -25,7 +25,7 @@ namespace WordCount
 		private string fileSizeStr;
 		private DateTime fileCreateDatetime;
 		private DateTime fileRevDatetime;
-		private string StatusText;
+		private string StatusText = "";
 		private System.Drawing.Image typeImage;
         private int nonAsianWordCount;
         private int asianWordCount;
