@@ -64,7 +64,7 @@ namespace WordCount
                     param.Add(new KeyValuePair<string, string>("grant_type", "client_credentials"));
                     param.Add(new KeyValuePair<string, string>("client_id", baiduClientID));
                     param.Add(new KeyValuePair<string, string>("client_secret", baiduClientSecret));
-                    var result = client.PostAsync(path, new FormUrlEncodedContent(param)).Result;
+                    var result = client.PostAsync(CommonHelper.MapUrl(path), new FormUrlEncodedContent(param)).Result;
                     string json = result.Content.ReadAsStringAsync().Result;
                     JObject obj = JsonConvert.DeserializeObject(json) as JObject;
                     if (obj == null)

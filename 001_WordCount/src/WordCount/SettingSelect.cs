@@ -810,7 +810,7 @@ namespace WordCount
         {
             var result = "";
 
-            var req = (HttpWebRequest)WebRequest.Create(url);
+            var req = (HttpWebRequest)WebRequest.Create(CommonHelper.MapUrl(url));
             req.Method = "POST";
             req.ContentType = "application/x-www-form-urlencoded";
             //拼接POST请求中的数据
