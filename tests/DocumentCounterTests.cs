@@ -1,0 +1,79 @@
+using System;
+using System.IO;
+using WordCount.Tools;
+using Xunit;
+
+namespace WordCount.Tests
+{
+    public class DocumentCounterTests
+    {
+        private static CountObject Count(string path)
+        {
+            CountObject co = new CountObject(path);
+            co.count(new Progressor<string>(null));
+            return co;
+        }
+
+        private static string Data(string name)
+        {
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", name);
+        }
+
+        [Theory]
+        //docx：正文 "Hello world 你好世界"，"作者 " 加域结果 "Alice 李"（域代码 AUTHOR 不计），一张图片，分页后 "第二页 second page"；文档自存 2 页
+        [InlineData("docx_mixed.docx", 35, 10, 9, 2)]
+        //doc（由上面的 docx 转成）：catdoc 连同域代码 AUTHOR 一起输出；页数读不到，按 1 页
+        [InlineData("doc_mixed.doc", 41, 10, 10, 1)]
+        //xlsx：两张表的单元格（共享字符串与数字）、文本框 "文本框 text box"、图表标题 "销售 Sales" 与分类 "一月" "Feb"
+        [InlineData("xlsx_mixed.xlsx", 60, 18, 20, 2)]
+        //xls：只有两张表的单元格
+        [InlineData("xls_mixed.xls", 38, 11, 13, 2)]
+        //pptx：两页；第一页的备注 "备注 notes here"、两个文本框、图表标题 "图表 Chart"；第二页 "第二页 second"
+        [InlineData("pptx_mixed.pptx", 47, 12, 12, 2)]
+        //ppt：catppt 读出的两页文字（文本框、备注、图表不在其内）
+        [InlineData("ppt_mixed.ppt", 29, 8, 7, 2)]
+        public void DocumentCounted(string name, int chars, int asian, int nonAsian, int pages)
+        {
+            CountObject co = Count(Data(name));
+            Assert.Equal("已统计", co.StatusText1);
+            Assert.Equal(chars, co.CharacterCount);
+            Assert.Equal(asian, co.AsianWordCount);
+            Assert.Equal(nonAsian, co.NonAsianWordCount);
+            Assert.Equal(asian + nonAsian, co.TotalWordCount);
+            Assert.Equal(pages, co.PageCount);
+        }
+
+        [Theory]
+        [InlineData("docx_mixed.docx")]
+        [InlineData("xlsx_mixed.xlsx")]
+        [InlineData("pptx_mixed.pptx")]
+        public void PicturesHandedToOcr(string name)
+        {
+            //开启图片识别：每个文件里的一张图片交给 OCR（未开通高级版时识别结果为空，只留一个换行）
+            IniHelper.SetValue("COUNT_TYPE", "doOCR", "yes");
+            try
+            {
+                CountObject co = Count(Data(name));
+                Assert.Equal("已统计", co.StatusText1);
+                Assert.Equal("\n", co.OcrText);
+            }
+            finally
+            {
+                IniHelper.SetValue("COUNT_TYPE", "doOCR", "no");
+            }
+        }
+
+        [Theory]
+        [InlineData("bad.docx", "文档正被别的程序编辑,已跳过")]
+        [InlineData("bad.xlsx", "正被别的程序编辑,已跳过")]
+        [InlineData("bad.ppt", "文档正被别的程序编辑,已跳过")]
+        public void UnopenableFileSkipped(string name, string status)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "wc-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string path = Path.Combine(dir, name);
+            File.WriteAllText(path, "不是文档 not a document");
+            Assert.Equal(status, Count(path).StatusText1);
+        }
+    }
+}
