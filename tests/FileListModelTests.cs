@@ -1,0 +1,73 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Aga.Controls.Tree;
+using Xunit;
+
+namespace WordCount.Tests
+{
+    public class FileListModelTests
+    {
+        //造一个临时目录，文件大小等于内容长度
+        internal static string MakeDir(params string[] nameAndText)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "wc-" + Guid.NewGuid().ToString("N"));
+            for (int i = 0; i < nameAndText.Length; i += 2)
+            {
+                string path = Path.Combine(dir, nameAndText[i]);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, nameAndText[i + 1]);
+            }
+            return dir;
+        }
+
+        //单例：每个测试先清空列表
+        internal static FileListModel EmptyModel()
+        {
+            FileListModel model = FileListModel.getInstance();
+            model.getRootNode().Nodes.Clear();
+            return model;
+        }
+
+        [Fact]
+        public void AddItemsByFolderBuildsFolderAndFileNodes()
+        {
+            string dir = MakeDir("top.txt", "12345", "sub/a.txt", "abc", "sub/b.pdf", "wxyz", "sub/skip.bin", "0", "none/skip.bin", "0");
+            FileListModel model = EmptyModel();
+            Assert.True(model.addItemsByFolder(model.getRootNode(), dir));
+
+            Node root = model.getRootNode();
+            Assert.Equal(2, root.Nodes.Count);                 //没有可统计文件的文件夹不加入
+            FolderNode folder = root.Nodes.OfType<FolderNode>().Single();
+            Assert.Equal(Path.Combine(dir, "sub"), folder.WhofilePathName);
+            Assert.Equal(new[] { "a.txt", "b.pdf" }, folder.Nodes.Cast<CountObject>().Select(c => c.FileName).OrderBy(n => n));
+            Assert.Equal(7, folder.FileSize);                  //文件夹大小是其中文件之和
+            Assert.Equal("top.txt", root.Nodes.OfType<CountObject>().Single().FileName);
+            Assert.Equal(3, model.getLatestCountObjects().Count);
+        }
+
+        [Fact]
+        public void SortColumnByNameAndSize()
+        {
+            string dir = MakeDir("b.txt", "12345", "a10.txt", "1", "c.txt", "12", "a2.txt", "1234", "a1.txt", "123");
+            FileListModel model = EmptyModel();
+            foreach (string name in new[] { "b.txt", "a10.txt", "c.txt", "a2.txt", "a1.txt" })
+                model.addItemToRoot(new CountObject(Path.Combine(dir, name)));
+
+            TreeColumn nameColumn = new TreeColumn("文件名", 100) { SortOrder = SortOrder.Ascending };
+            model.SortColumn(nameColumn);
+            Assert.Equal(new[] { "a1.txt", "a2.txt", "a10.txt", "b.txt", "c.txt" }, Names(model));
+            nameColumn.SortOrder = SortOrder.Descending;
+            model.SortColumn(nameColumn);
+            Assert.Equal(new[] { "c.txt", "b.txt", "a10.txt", "a2.txt", "a1.txt" }, Names(model));
+            model.SortColumn(new TreeColumn("文件大小", 100) { SortOrder = SortOrder.Ascending });
+            Assert.Equal(new[] { "a10.txt", "c.txt", "a1.txt", "a2.txt", "b.txt" }, Names(model));
+        }
+
+        internal static string[] Names(FileListModel model)
+        {
+            return model.getRootNode().Nodes.Cast<CountObject>().Select(c => c.FileName).ToArray();
+        }
+    }
+}
