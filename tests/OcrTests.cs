@@ -13,7 +13,6 @@ using Xunit;
 
 namespace WordCount.Tests
 {
-    [Collection("ocr.dat")]
     public class OcrTests
     {
         private static readonly Progressor<string> Quiet = new Progressor<string>(s => { });

@@ -11,11 +11,10 @@ namespace WordCount.Tests
 {
     /// <summary>
     /// 在空闲端口上用 mono 启动编译好的替身服务器（stubs/Server），等它应答后把测试的 WordCount.ini 的
-    /// [debug] serverBase 指向它；Dispose 时停掉并清空 serverBase。同一时刻只有一个测试在用它。
+    /// [debug] serverBase 指向它；Dispose 时停掉并清空 serverBase。
     /// </summary>
     public sealed class StandInServer : IDisposable
     {
-        private static readonly SemaphoreSlim Gate = new SemaphoreSlim(1);
         private readonly Process process;
         private bool disposed;
 
@@ -24,7 +23,6 @@ namespace WordCount.Tests
         /// <param name="dataDir">服务器的数据目录（版本文件、公告、updates/），默认用它自己的目录</param>
         public StandInServer(string dataDir = null)
         {
-            Gate.Wait();
             try
             {
                 TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
@@ -44,7 +42,6 @@ namespace WordCount.Tests
             catch
             {
                 Stop();
-                Gate.Release();
                 throw;
             }
         }
@@ -96,7 +93,6 @@ namespace WordCount.Tests
             disposed = true;
             Stop();
             IniHelper.SetValue("debug", "serverBase", "");
-            Gate.Release();
         }
     }
 }
