@@ -33,7 +33,7 @@ namespace WordCount.Tests
         [Fact]
         public void AddItemsByFolderBuildsFolderAndFileNodes()
         {
-            string dir = MakeDir("top.txt", "12345", "sub/a.txt", "abc", "sub/b.pdf", "wxyz", "sub/skip.bin", "0", "none/skip.bin", "0");
+            string dir = MakeDir("top.txt", "12345", "sub/a.txt", "abc", "sub/b.pdf", "wxyz", "sub/c.pptx", "1", "sub/skip.bin", "0", "none/skip.bin", "0");
             FileListModel model = EmptyModel();
             Assert.True(model.addItemsByFolder(model.getRootNode(), dir));
 
@@ -41,10 +41,10 @@ namespace WordCount.Tests
             Assert.Equal(2, root.Nodes.Count);                 //没有可统计文件的文件夹不加入
             FolderNode folder = root.Nodes.OfType<FolderNode>().Single();
             Assert.Equal(Path.Combine(dir, "sub"), folder.WhofilePathName);
-            Assert.Equal(new[] { "a.txt", "b.pdf" }, folder.Nodes.Cast<CountObject>().Select(c => c.FileName).OrderBy(n => n));
-            Assert.Equal(7, folder.FileSize);                  //文件夹大小是其中文件之和
+            Assert.Equal(new[] { "a.txt", "b.pdf", "c.pptx" }, folder.Nodes.Cast<CountObject>().Select(c => c.FileName).OrderBy(n => n));
+            Assert.Equal(8, folder.FileSize);                  //文件夹大小是其中文件之和
             Assert.Equal("top.txt", root.Nodes.OfType<CountObject>().Single().FileName);
-            Assert.Equal(3, model.getLatestCountObjects().Count);
+            Assert.Equal(4, model.getLatestCountObjects().Count);
         }
 
         [Fact]

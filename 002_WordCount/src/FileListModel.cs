@@ -255,7 +255,7 @@ namespace WordCount
 
             }
 
-            String[] extensions = "*.pdf|*.doc|*.docx|*.xls|*.xlsx|*.ppt|*.jpg|*.png|*.txt".Split(new char[] { ',', '|' }, StringSplitOptions.RemoveEmptyEntries);
+            String[] extensions = "*.pdf|*.doc|*.docx|*.xls|*.xlsx|*.ppt|*.pptx|*.jpg|*.png|*.txt".Split(new char[] { ',', '|' }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < extensions.Length; i++)
             {
                 string pattern = extensions[i];
