@@ -46,11 +46,8 @@ static class OcrHandlers
             answer = new JObject { ["lines"] = lines };
         }
         else return false;
-        byte[] body = Encoding.UTF8.GetBytes(answer.Type == JTokenType.String ? answer.ToString() : answer.ToString(Newtonsoft.Json.Formatting.None));
-        ctx.Response.ContentType = (answer.Type == JTokenType.String ? "text/html" : "application/json") + "; charset=utf-8";
-        ctx.Response.ContentLength64 = body.Length;
-        ctx.Response.OutputStream.Write(body, 0, body.Length);
-        ctx.Response.Close();
+        bool page = answer.Type == JTokenType.String;
+        Program.Reply(ctx, 200, page ? "text/html" : "application/json", page ? answer.ToString() : answer.ToString(Newtonsoft.Json.Formatting.None));
         return true;
     }
 
