@@ -69,11 +69,7 @@ namespace WordCount.Tests
         [InlineData("bad.ppt", "文档正被别的程序编辑,已跳过")]
         public void UnopenableFileSkipped(string name, string status)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "wc-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            string path = Path.Combine(dir, name);
-            File.WriteAllText(path, "不是文档 not a document");
-            Assert.Equal(status, Count(path).StatusText1);
+            Assert.Equal(status, Count(ToolsTests.TempFile(name, "不是文档 not a document")).StatusText1);
         }
     }
 }

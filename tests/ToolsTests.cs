@@ -17,11 +17,7 @@ namespace WordCount.Tests
     {
         internal static string TempFile(string name, string text)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "wc-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            string path = Path.Combine(dir, name);
-            File.WriteAllText(path, text, new UTF8Encoding(false));
-            return path;
+            return Path.Combine(FileListModelTests.MakeDir(name, text), name);
         }
 
         [Fact]
