@@ -90,8 +90,15 @@ namespace WordCount.Tests
         [Fact]
         public void MsgBoxYesNoReturnsClickedButton()
         {
-            Assert.Equal(DialogResult.No, ShowAndClick("否"));
-            Assert.Equal(DialogResult.Yes, ShowAndClick("是"));
+            using (Form owner = new Form())
+            {
+                owner.Show();
+                owner.Activate();
+                Assert.Equal(DialogResult.No, ShowAndClick("否"));
+                Assert.True(owner.Enabled);               //关闭后打开它的窗口恢复可用
+                Assert.Equal(DialogResult.Yes, ShowAndClick("是"));
+                Assert.True(owner.Enabled);
+            }
         }
 
         //弹出是/否对话框，由计时器点击指定按钮

@@ -27,7 +27,7 @@ namespace WordCount
         private static nint[] smallIcon;
         /// <summary>
         /// The form currently being built or shown. BuildMessageBox replaces it, and each button
-        /// handler disposes it.
+        /// handler closes it.
         /// </summary>
         private static MsgBox newMessageBox;
         private static System.Windows.Forms.Label frmMessage;
@@ -42,7 +42,7 @@ namespace WordCount
         private static System.Windows.Forms.Button btnYes;
         private static System.Windows.Forms.Button btnNo;
         /// <summary>
-        /// Each button handler writes this just before disposing the form, and Show reads it once
+        /// Each button handler writes this just before closing the form, and Show reads it once
         /// ShowDialog has returned.
         /// </summary>
         private static System.Windows.Forms.DialogResult CYReturnButton;
@@ -268,49 +268,49 @@ namespace WordCount
         }
 
         /// <summary>
-        /// Each handler stores its result and disposes the form, which closes it and lets
+        /// Each handler stores its result and closes the form, which lets
         /// ShowDialog in Show return.
         /// </summary>
         private static void btnOK_Click(object sender, EventArgs e)
         {
             CYReturnButton = DialogResult.OK;
-            newMessageBox.Dispose();
+            newMessageBox.Close();
         }
 
         private static void btnAbort_Click(object sender, EventArgs e)
         {
             CYReturnButton = DialogResult.Abort;
-            newMessageBox.Dispose();
+            newMessageBox.Close();
         }
 
         private static void btnRetry_Click(object sender, EventArgs e)
         {
             CYReturnButton = DialogResult.Retry;
-            newMessageBox.Dispose();
+            newMessageBox.Close();
         }
 
         private static void btnIgnore_Click(object sender, EventArgs e)
         {
             CYReturnButton = DialogResult.Ignore;
-            newMessageBox.Dispose();
+            newMessageBox.Close();
         }
 
         private static void btnCancel_Click(object sender, EventArgs e)
         {
             CYReturnButton = DialogResult.Cancel;
-            newMessageBox.Dispose();
+            newMessageBox.Close();
         }
 
         private static void btnYes_Click(object sender, EventArgs e)
         {
             CYReturnButton = DialogResult.Yes;
-            newMessageBox.Dispose();
+            newMessageBox.Close();
         }
 
         private static void btnNo_Click(object sender, EventArgs e)
         {
             CYReturnButton = DialogResult.No;
-            newMessageBox.Dispose();
+            newMessageBox.Close();
         }
 
         /// <summary>
