@@ -122,7 +122,7 @@ namespace WordCount
 
         private void AddFiles()
         {
-            using (OpenFileDialog dlg = new OpenFileDialog { Multiselect = true, Filter = "可统计的文件|*.doc;*.docx;*.pdf;*.xls;*.xlsx;*.ppt;*.pptx;*.txt;*.jpg;*.jpeg;*.gif;*.png" })
+            using (OpenFileDialog dlg = new OpenFileDialog { Multiselect = true, Filter = "可统计的文件|*.doc;*.docx;*.pdf;*.xls;*.xlsx;*.ppt;*.pptx;*.txt;*.jpg;*.jpeg;*.png" })
             {
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
                 foreach (string file in dlg.FileNames) model.addItemToRoot(new CountObject(file));
