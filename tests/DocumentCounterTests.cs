@@ -22,16 +22,18 @@ namespace WordCount.Tests
         [Theory]
         //docx：正文 "Hello world 你好世界"，"作者 " 加域结果 "Alice 李"（域代码 AUTHOR 不计），一张图片，分页后 "第二页 second page"；文档自存 2 页
         [InlineData("docx_mixed.docx", 35, 10, 9, 2)]
-        //doc（由上面的 docx 转成）：catdoc 连同域代码 AUTHOR 一起输出；页数读不到，按 1 页
-        [InlineData("doc_mixed.doc", 41, 10, 10, 1)]
+        //LibreOffice 存的 docx：不存页数，按一个分页符算 2 页
+        [InlineData("docx_pagebreak.docx", 25, 6, 6, 2)]
+        //doc（LibreOffice 由上面的 docx_mixed 转成）：与 docx 相同
+        [InlineData("doc_mixed.doc", 35, 10, 9, 2)]
         //xlsx：两张表的单元格（共享字符串与数字）、文本框 "文本框 text box"、图表标题 "销售 Sales" 与分类 "一月" "Feb"
         [InlineData("xlsx_mixed.xlsx", 60, 18, 20, 2)]
         //xls：只有两张表的单元格
         [InlineData("xls_mixed.xls", 38, 11, 13, 2)]
         //pptx：两页；第一页的备注 "备注 notes here"、两个文本框、图表标题 "图表 Chart"；第二页 "第二页 second"
         [InlineData("pptx_mixed.pptx", 47, 12, 12, 2)]
-        //ppt：catppt 读出的两页文字（文本框、备注、图表不在其内）
-        [InlineData("ppt_mixed.ppt", 29, 8, 7, 2)]
+        //ppt（LibreOffice 由上面的 pptx 转成）：与 pptx 相同
+        [InlineData("ppt_mixed.ppt", 47, 12, 12, 2)]
         public void DocumentCounted(string name, int chars, int asian, int nonAsian, int pages)
         {
             CountObject co = Count(Data(name));
@@ -45,6 +47,7 @@ namespace WordCount.Tests
 
         [Theory]
         [InlineData("docx_mixed.docx")]
+        [InlineData("doc_mixed.doc")]
         [InlineData("xlsx_mixed.xlsx")]
         [InlineData("pptx_mixed.pptx")]
         public void PicturesHandedToOcr(string name)

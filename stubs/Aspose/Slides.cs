@@ -1,5 +1,5 @@
 // 替身：Aspose.Slides（付费库，此处不可得）。只含 PptWordCounter 调用的成员。
-// .pptx 经 DocumentFormat.OpenXml 读取；.ppt 经 Debian 的 catppt（catdoc 包）读取（只有文字）。
+// .pptx 经 DocumentFormat.OpenXml 读取；.ppt 先经 Debian 的 LibreOffice 转成 .pptx 再同样读取。
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -47,17 +47,12 @@ namespace Aspose.Slides
 
         public Presentation(string path)
         {
-            if (Path.GetExtension(path).ToLower() == ".ppt")
-            {
-                // catppt 只读出各页文字列表里的文字，页与页之间以换页符分隔
-                foreach (string text in Helper.Run("catppt", "", path).Split('\f'))
-                {
-                    var slide = new Slide();
-                    slide.Frames.Add(new TextFrame(text));
-                    Slides.Add(slide);
-                }
-                return;
-            }
+            if (Path.GetExtension(path).ToLower() == ".ppt") Helper.Convert(path, "pptx", Load);
+            else Load(path);
+        }
+
+        private void Load(string path)
+        {
             using (var doc = PresentationDocument.Open(path, false))
             {
                 var pres = doc.PresentationPart;

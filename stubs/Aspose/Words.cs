@@ -1,12 +1,11 @@
 // 替身：Aspose.Words（付费库，此处不可得）。只含 DocWordCounter 调用的成员。
-// .docx 经 DocumentFormat.OpenXml 读取；.doc 经 Debian 的 catdoc 读取（只有文字）。
+// .docx 经 DocumentFormat.OpenXml 读取；.doc 先经 Debian 的 LibreOffice 转成 .docx 再同样读取。
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Text;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using A = DocumentFormat.OpenXml.Drawing;
@@ -17,19 +16,28 @@ namespace Aspose
     // 三个替身共用的小工具
     internal static class Helper
     {
-        // 运行 catdoc/catppt，取其 UTF-8 输出；打不开的文件抛出异常（catppt 此时只在 stderr 报错，退出码仍为 0）
-        internal static string Run(string tool, string options, string path)
+        // 用 LibreOffice 把旧格式文件转成 format（docx/pptx），放在临时文件夹里交给 read；
+        // 配置也放在这个文件夹里，两次运行不共用；转不出文件时抛出异常
+        internal static void Convert(string path, string format, Action<string> read)
         {
-            var psi = new ProcessStartInfo(tool, options + " -d utf-8 \"" + path + "\"")
-            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8 };
-            using (var p = Process.Start(psi))
+            string dir = Path.Combine(Path.GetTempPath(), "soffice-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
             {
-                string text = p.StandardOutput.ReadToEnd();
-                string err = p.StandardError.ReadToEnd();
-                p.WaitForExit();
-                if (p.ExitCode != 0 || text.Length == 0 && err.Length > 0) throw new IOException(tool + ": " + err);
-                return text;
+                var psi = new ProcessStartInfo("soffice", "-env:UserInstallation=" + new Uri(Path.Combine(dir, "profile")).AbsoluteUri
+                    + " --headless --convert-to " + format + " --outdir \"" + dir + "\" \"" + path + "\"")
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+                using (var p = Process.Start(psi))
+                {
+                    p.StandardOutput.ReadToEnd();
+                    string err = p.StandardError.ReadToEnd();
+                    p.WaitForExit();
+                    string output = Path.Combine(dir, Path.GetFileNameWithoutExtension(path) + "." + format);
+                    if (!File.Exists(output)) throw new IOException("soffice: " + err);
+                    read(output);
+                }
             }
+            finally { Directory.Delete(dir, true); }
         }
         // DrawingML 文本：段落之间换行
         internal static string Text(OpenXmlElement e) =>
@@ -65,11 +73,16 @@ namespace Aspose.Words
         private readonly List<(Fields.Field field, string text)> parts = new List<(Fields.Field, string)>();
         private readonly List<Node> shapes = new List<Node>();
         public Range Range { get; } = new Range();
-        public int PageCount { get; } = 1;
+        public int PageCount { get; private set; }
 
         public Document(string path)
         {
-            if (Path.GetExtension(path).ToLower() == ".doc") { parts.Add((null, Helper.Run("catdoc", "-w", path))); return; }
+            if (Path.GetExtension(path).ToLower() == ".doc") Helper.Convert(path, "docx", Load);
+            else Load(path);
+        }
+
+        private void Load(string path)
+        {
             using (var doc = WordprocessingDocument.Open(path, false))
             {
                 var main = doc.MainDocumentPart;
@@ -100,8 +113,12 @@ namespace Aspose.Words
                     }
                     parts.Add((null, "\r"));
                 }
-                // 页数取文档自存的扩展属性（docProps/app.xml 的 Pages）
+                // 页数取文档自存的扩展属性（docProps/app.xml 的 Pages）；没有时为 1 加正文里的分页符与分节符
+                var body = main.Document.Body;
                 if (int.TryParse(doc.ExtendedFilePropertiesPart?.Properties?.Pages?.Text, out int pages)) PageCount = pages;
+                else PageCount = 1 + body.Descendants<W.Break>().Count(b => b.Type?.Value == W.BreakValues.Page)
+                    + body.Descendants<W.PageBreakBefore>().Count(b => b.Val == null || b.Val.Value)
+                    + body.Descendants<W.ParagraphProperties>().Count(pp => pp.SectionProperties != null);
             }
         }
 
