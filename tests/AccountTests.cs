@@ -140,9 +140,19 @@ namespace WordCount.Tests
         [Fact]
         public void UrlOpenerFailsWithReasonWithoutBrowser()
         {
-            string way, why;
-            Assert.False(UrlOpener.TryOpen("https://www.update-server.example/register", out way, out why));
-            Assert.StartsWith("系统关联：", why);
+            //PATH 指向新建的空目录，使本机的启动器和浏览器都找不到
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", TempDir());
+            try
+            {
+                string way, why;
+                Assert.False(UrlOpener.TryOpen("https://www.update-server.example/register", out way, out why));
+                Assert.StartsWith("系统关联：", why);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
         }
     }
 }
