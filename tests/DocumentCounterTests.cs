@@ -21,19 +21,19 @@ namespace WordCount.Tests
 
         [Theory]
         //docx：正文 "Hello world 你好世界"，"作者 " 加域结果 "Alice 李"（域代码 AUTHOR 不计），一张图片，分页后 "第二页 second page"；文档自存 2 页
-        [InlineData("docx_mixed.docx", 35, 10, 9, 2)]
+        [InlineData("docx_mixed.docx", 35, 10, 5, 2)]
         //LibreOffice 存的 docx：不存页数，按一个分页符算 2 页
-        [InlineData("docx_pagebreak.docx", 25, 6, 6, 2)]
+        [InlineData("docx_pagebreak.docx", 25, 6, 4, 2)]
         //doc（LibreOffice 由上面的 docx_mixed 转成）：与 docx 相同
-        [InlineData("doc_mixed.doc", 35, 10, 9, 2)]
+        [InlineData("doc_mixed.doc", 35, 10, 5, 2)]
         //xlsx：两张表的单元格（共享字符串与数字）、文本框 "文本框 text box"、图表标题 "销售 Sales" 与分类 "一月" "Feb"
-        [InlineData("xlsx_mixed.xlsx", 60, 18, 20, 2)]
+        [InlineData("xlsx_mixed.xlsx", 60, 18, 12, 2)]
         //xls：只有两张表的单元格
-        [InlineData("xls_mixed.xls", 38, 11, 13, 2)]
+        [InlineData("xls_mixed.xls", 38, 11, 8, 2)]
         //pptx：两页；第一页的备注 "备注 notes here"、两个文本框、图表标题 "图表 Chart"；第二页 "第二页 second"
-        [InlineData("pptx_mixed.pptx", 47, 12, 12, 2)]
+        [InlineData("pptx_mixed.pptx", 47, 12, 7, 2)]
         //ppt（LibreOffice 由上面的 pptx 转成）：与 pptx 相同
-        [InlineData("ppt_mixed.ppt", 47, 12, 12, 2)]
+        [InlineData("ppt_mixed.ppt", 47, 12, 7, 2)]
         public void DocumentCounted(string name, int chars, int asian, int nonAsian, int pages)
         {
             CountObject co = Count(Data(name));

@@ -22,8 +22,8 @@ namespace WordCount.Tests
             Assert.Equal("已统计", co.StatusText1);
             Assert.Equal(2, co.PageCount);
             Assert.Equal(8, co.AsianWordCount);
-            Assert.Equal(4, co.NonAsianWordCount);    //两页文字直接相连，"你好世界字数统计" 算一段
-            Assert.Equal(12, co.TotalWordCount);
+            Assert.Equal(3, co.NonAsianWordCount);    //中文按字计入，不再算进英文词
+            Assert.Equal(11, co.TotalWordCount);
             Assert.Equal(22, co.CharacterCount);
         }
 

@@ -71,7 +71,8 @@ namespace WordCount.Tests
             co.count(new Progressor<string>(null));
             Assert.Equal("已统计", co.StatusText1);
             Assert.Equal(3, co.AsianWordCount);
-            Assert.Equal(7, co.TotalWordCount);
+            Assert.Equal(3, co.NonAsianWordCount);        //"四五六" 已按字计入，不再算一个词
+            Assert.Equal(6, co.TotalWordCount);
             Assert.Equal(1, co.PageCount);
         }
 

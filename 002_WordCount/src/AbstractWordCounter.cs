@@ -43,7 +43,7 @@ namespace WordCount
             #endregion
             #region 计算其余字数
             //计算\S字母数
-            string r2 = @"[\S]+";
+            string r2 = @"[^\s\u3000-\uD7FF\uF900-\uFAFF]+";
             nonAsianCount = Regex.Matches(extractedText, r2).Count;
             countObject.NonAsianWordCount = nonAsianCount;
             #endregion
