@@ -65,6 +65,20 @@ namespace WordCount.Tests
             Assert.Equal(new[] { "a10.txt", "c.txt", "a1.txt", "a2.txt", "b.txt" }, Names(model));
         }
 
+        [Fact]
+        public void FolderSortsAfterFiles()
+        {
+            //先添加文件，再添加文件夹：按文件名升序排，文件夹垫底
+            string file = ToolsTests.TempFile("b.txt", "1");
+            string dir = MakeDir("sub/a.txt", "12");
+            FileListModel model = EmptyModel();
+            model.addItemToRoot(new CountObject(file));
+            model.addItemsByFolder(model.getRootNode(), dir);
+            model.SortColumn(new TreeColumn("文件名", 100) { SortOrder = SortOrder.Ascending });
+            Assert.IsType<CountObject>(model.getRootNode().Nodes[0]);
+            Assert.IsType<FolderNode>(model.getRootNode().Nodes[1]);
+        }
+
         internal static string[] Names(FileListModel model)
         {
             return model.getRootNode().Nodes.Cast<CountObject>().Select(c => c.FileName).ToArray();

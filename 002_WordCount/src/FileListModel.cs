@@ -192,7 +192,7 @@ namespace WordCount
             }
             else
                 if (node1 is FolderNode ^ node2 is FolderNode)
-                return -1;//只有一个是文件夹，文件夹垫底
+                return node1 is FolderNode ? 1 : -1;//只有一个是文件夹，文件夹垫底
 
             //排除掉文件夹与文件互相碰撞的情况，默认向上传递的都是真的文件节点对象
 

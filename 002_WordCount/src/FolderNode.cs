@@ -174,7 +174,7 @@ namespace WordCount
 					case 2:			// File name
 						return StrCmpLogicalW(this.WhofilePathName , node1.WhofilePathName);
                     case 3:			// Description
-						return 1;
+						return 0;
 					case 4:			// Size bytes
 						return fileSize.CompareTo(node1.fileSize);
 					// Column 5 shows the formatted string but sorts by the byte count, so sizes
@@ -184,7 +184,7 @@ namespace WordCount
 					case 6:			// Create time
 						return 0;
 					case 7:			// Create Date
-						return 1;
+						return 0;
 					case 8:			// Create DateTime
 						return this.fileCreateDatetime.CompareTo(node1.fileCreateDatetime);
 					case 10:		// Revised Date
