@@ -36,10 +36,11 @@ namespace WordCount.Tests
         [Fact]
         public void LineBreakAndSpaceRules()
         {
-            //同一行：Hello 与 World 隔开（没有空格字形）补空格，foo 与 bar 紧挨不补；Next 在下一行，前面换行
+            //同一行：Hello 与 World 隔开（没有空格字形）补空格，foo 与 bar 紧挨不补；Next 在下一行，前面换行；
+            //第二页的 Last 与上一页的 Next 分开
             CountObject co = Count("pdf_lines.pdf");
-            Assert.Equal(4, co.NonAsianWordCount);
-            Assert.Equal(20, co.CharacterCount);
+            Assert.Equal(5, co.NonAsianWordCount);
+            Assert.Equal(24, co.CharacterCount);
         }
     }
 }

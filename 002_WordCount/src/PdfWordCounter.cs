@@ -39,14 +39,20 @@ namespace WordCount
             this.progressWatcher = progressWatcher;
             co = countObject;
             PdfDocument pdf = null;
+            PdfReader reader = null;
             try
             {
-                pdf = new PdfDocument(new PdfReader(countObject.WhofilePathName));
+                reader = new PdfReader(countObject.WhofilePathName);
+                pdf = new PdfDocument(reader);
             }catch(Exception)
             {
                 if (pdf != null)
                 {
                     pdf.Close();
+                }
+                else if (reader != null)
+                {
+                    reader.Close();
                 }
                 countObject.StatusText1 = "正被别的程序编辑或有密码保护,已跳过";
                 progressWatcher.Report("正被别的程序编辑或有密码保护,已跳过");
@@ -66,7 +72,7 @@ namespace WordCount
                     result.Clear();
                     lastStart = null;
                     lastEnd = null;
-                    sb.Append(PdfTextExtractor.GetTextFromPage(pdf.GetPage(i + 1), this));
+                    sb.Append(PdfTextExtractor.GetTextFromPage(pdf.GetPage(i + 1), this)).Append("\n");
                 }
             }catch(Exception)
             {
@@ -89,7 +95,7 @@ namespace WordCount
             if (type.Equals(EventType.RENDER_TEXT))
             {
                 TextRenderInfo renderInfo = (TextRenderInfo)data;
-                bool firstRender = result.Length == 0;
+                bool firstRender = result.Length == 0 || lastStart == null;
                 bool hardReturn = false;
                 LineSegment baseline = renderInfo.GetBaseline();
                 Vector start = baseline.GetStartPoint();
@@ -154,6 +160,7 @@ namespace WordCount
                     }
                 }
                 memStream.Close();
+                imgg.Dispose();
             }
         }
 

@@ -8,6 +8,8 @@ namespace iText.Kernel.Pdf
     {
         internal readonly string path;
         public PdfReader(string path) { this.path = path; }
+        // 只记路径、不占文件，关闭时无事可做
+        public void Close() { }
     }
 
     public class PdfDocument
