@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -91,18 +92,22 @@ namespace WordCount.Tests
         [Fact]
         public void MsgBoxYesNoReturnsClickedButton()
         {
+            FieldInfo icons = typeof(MsgBox).GetField("largeIcon", BindingFlags.NonPublic | BindingFlags.Static);
             using (Form owner = new Form())
             {
                 owner.Show();
                 owner.Activate();
                 Assert.Equal(DialogResult.No, ShowAndClick("否"));
                 Assert.True(owner.Enabled);               //关闭后打开它的窗口恢复可用
+                object extracted = icons.GetValue(null);
                 Assert.Equal(DialogResult.Yes, ShowAndClick("是"));
                 Assert.True(owner.Enabled);
+                Assert.Same(extracted, icons.GetValue(null));     //图标只提取一次
+                Assert.Equal(DialogResult.Cancel, ShowAndClick(null));   //标题栏关闭：不沿用上一次的 是
             }
         }
 
-        //弹出是/否对话框，由计时器点击指定按钮
+        //弹出带图标的是/否对话框，由计时器点击指定按钮；caption 为 null 时直接关闭对话框
         private static DialogResult ShowAndClick(string caption)
         {
             using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 })
@@ -111,6 +116,12 @@ namespace WordCount.Tests
                 {
                     foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
                     {
+                        if (caption == null && f is MsgBox)
+                        {
+                            timer.Stop();
+                            f.Close();
+                            return;
+                        }
                         Button b = Find(f, caption);
                         if (b != null)
                         {
@@ -121,7 +132,7 @@ namespace WordCount.Tests
                     }
                 };
                 timer.Start();
-                return MsgBox.Show("继续吗？", "提示", MsgBox.MyButtons.YesNo);
+                return MsgBox.Show("继续吗？", "提示", MsgBox.MyButtons.YesNo, MsgBox.MyIcon.Question);
             }
         }
 

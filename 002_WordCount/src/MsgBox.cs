@@ -20,7 +20,7 @@ namespace WordCount
     public class MsgBox : System.Windows.Forms.Form
     {
         /// <summary>
-        /// Handle buffers that ExtractIconEx fills with up to 250 large and small icons;
+        /// Handle buffers that ExtractIconEx fills once with up to 250 large and small icons;
         /// IconStatements reads fixed slots from largeIcon.
         /// </summary>
         private static nint[] largeIcon;
@@ -43,7 +43,8 @@ namespace WordCount
         private static System.Windows.Forms.Button btnNo;
         /// <summary>
         /// Each button handler writes this just before closing the form, and Show reads it once
-        /// ShowDialog has returned.
+        /// ShowDialog has returned. BuildMessageBox resets it to Cancel, which is what a box closed
+        /// from its title bar returns.
         /// </summary>
         private static System.Windows.Forms.DialogResult CYReturnButton;
 
@@ -115,6 +116,7 @@ namespace WordCount
         private static void BuildMessageBox(string title)
         {
             newMessageBox = new MsgBox();
+            CYReturnButton = DialogResult.Cancel;
             newMessageBox.Text = title;
             newMessageBox.Size = new System.Drawing.Size(400, 150);
             newMessageBox.StartPosition = FormStartPosition.CenterScreen;
@@ -149,12 +151,14 @@ namespace WordCount
             locationLayout.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 30));
             locationLayout.Padding = new System.Windows.Forms.Padding(4, 5, 4, 4);
 
-            // New buffers are allocated on every build, so every Show extracts the icons again.
-            largeIcon = new nint[250];
-            smallIcon = new nint[250];
+            // The icons are extracted on the first build only and kept for every later Show.
             pIcon = new System.Windows.Forms.PictureBox();
-
-            ExtractIconEx("shell32.dll", 0, largeIcon, smallIcon, 250);
+            if (largeIcon == null)
+            {
+                largeIcon = new nint[250];
+                smallIcon = new nint[250];
+                ExtractIconEx("shell32.dll", 0, largeIcon, smallIcon, 250);
+            }
 
             flpButtons = new System.Windows.Forms.FlowLayoutPanel();
             // With right-to-left flow the first button added sits at the right edge.
@@ -181,6 +185,7 @@ namespace WordCount
             frmMessage.Text = Message;
             ShowOKButton();
             newMessageBox.ShowDialog();
+            newMessageBox.Dispose();
             return CYReturnButton;
         }
 
@@ -190,6 +195,7 @@ namespace WordCount
             frmMessage.Text = Message;
             ShowOKButton();
             newMessageBox.ShowDialog();
+            newMessageBox.Dispose();
             return CYReturnButton;
         }
 
@@ -199,6 +205,7 @@ namespace WordCount
             frmMessage.Text = Message;
             ButtonStatements(MButtons);
             newMessageBox.ShowDialog();
+            newMessageBox.Dispose();
             return CYReturnButton;
         }
 
@@ -214,6 +221,7 @@ namespace WordCount
             pIcon.Image = myImage;
             FitToMessage();
             newMessageBox.ShowDialog();
+            newMessageBox.Dispose();
             return CYReturnButton;
         }
 
@@ -414,15 +422,16 @@ namespace WordCount
         }
 
         /// <summary>
-        /// Each value plays a beep and wraps one extracted handle as frmIcon. Error and Warning
-        /// pass 30 to MessageBeep and all the others pass 0. A value outside the enum sets no icon
-        /// and plays no beep, so frmIcon keeps its earlier value.
+        /// Each value plays a beep and wraps one extracted handle as frmIcon. Error passes 0x10
+        /// (MB_ICONHAND) and Warning 0x30 (MB_ICONEXCLAMATION) to MessageBeep, and all the others
+        /// pass 0. A value outside the enum sets no icon and plays no beep, so frmIcon keeps its
+        /// earlier value.
         /// </summary>
         private static void IconStatements(MyIcon MIcon)
         {
             if (MIcon == MyIcon.Error)
             {
-                MessageBeep(30);
+                MessageBeep(0x10);
                 frmIcon = Icon.FromHandle(largeIcon[109]);
             }
             if (MIcon == MyIcon.Explorer)
@@ -482,7 +491,7 @@ namespace WordCount
             }
             if (MIcon == MyIcon.Warning)
             {
-                MessageBeep(30);
+                MessageBeep(0x30);
                 frmIcon = Icon.FromHandle(largeIcon[217]);
             }
         }
