@@ -168,7 +168,7 @@ namespace WordCount
             //常见交互：在密码框按回车就触发登录；邮箱框按回车聚焦到密码框
             passwordBox.KeyDown += delegate(object s, KeyEventArgs e)
             {
-                if (e.KeyCode == Keys.Return)
+                if (e.KeyCode == Keys.Return && loginBtn.Enabled)
                 {
                     loginBtn_Click(s, EventArgs.Empty);
                 }
@@ -372,7 +372,7 @@ namespace WordCount
             new Thread(delegate()
             {
                 LicenseResult r = LicenseService.Login(email, password);
-                Invoke(new Action(delegate()
+                InvokeIfOpen(new Action(delegate()
                 {
                     loginBtn.Enabled = true;
                     Cursor = Cursors.Default;
@@ -414,7 +414,7 @@ namespace WordCount
             new Thread(delegate()
             {
                 LicenseResult r = LicenseService.Refresh();
-                Invoke(new Action(delegate()
+                InvokeIfOpen(new Action(delegate()
                 {
                     refreshBtn.Enabled = true;
                     Cursor = Cursors.Default;
@@ -437,6 +437,18 @@ namespace WordCount
                     ShowStatus("校验完成，当前账号没有有效的专业版授权。", HintColor);
                 }));
             }) { IsBackground = true }.Start();
+        }
+
+        //后台请求结束时回到界面线程；窗口已关闭（面板已释放）则不再更新界面
+        private void InvokeIfOpen(Action action)
+        {
+            try
+            {
+                Invoke(action);
+            }
+            catch (InvalidOperationException) when (IsDisposed)
+            {
+            }
         }
 
         private void logoutBtn_Click(object sender, EventArgs e)
