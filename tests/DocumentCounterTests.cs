@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using WordCount.Tools;
 using Xunit;
 
@@ -52,18 +54,27 @@ namespace WordCount.Tests
         [InlineData("pptx_mixed.pptx")]
         public void PicturesHandedToOcr(string name)
         {
-            //开启图片识别：每个文件里的一张图片交给 OCR（未开通高级版时识别结果为空，只留一个换行）
+            //开启图片识别：每个文件里的一张图片交给 OCR，进度里报出图片的 "1 / 1"；未开通高级版时识别结果为空，不记入
             IniHelper.SetValue("COUNT_TYPE", "doOCR", "yes");
             try
             {
-                CountObject co = Count(Data(name));
+                List<string> reports = new List<string>();
+                CountObject co = new CountObject(Data(name));
+                co.count(new Progressor<string>(r => { lock (reports) reports.Add(r); }));
+                for (int i = 0; i < 50 && !HasPictureReport(reports); i++) Thread.Sleep(100);
+                Assert.True(HasPictureReport(reports));
                 Assert.Equal("已统计", co.StatusText1);
-                Assert.Equal("\n", co.OcrText);
+                Assert.Equal("", co.OcrText);
             }
             finally
             {
                 IniHelper.SetValue("COUNT_TYPE", "doOCR", "no");
             }
+        }
+
+        private static bool HasPictureReport(List<string> reports)
+        {
+            lock (reports) return reports.Exists(r => r.Contains("图片") && r.EndsWith("的文字 1 / 1"));
         }
 
         [Theory]

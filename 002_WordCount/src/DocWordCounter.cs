@@ -41,8 +41,10 @@ namespace WordCount
                         String status = "正在识别文档中图片里的文字 " + (i+1) + " / " + columnNodes.Count;
                         countObject.StatusText1 = status;
                         progressWatcher.Report(status);
-                        String ocrResult = OcrManager.getInstance().doOCR(uu.ImageData.ToImage(), progressWatcher, countObject.WhofilePathName);
-                        if (content != null && !content.Equals(""))
+                        System.Drawing.Image img = uu.ImageData.ToImage();
+                        String ocrResult = OcrManager.getInstance().doOCR(img, progressWatcher, countObject.WhofilePathName);
+                        img.Dispose();
+                        if (ocrResult != null && !ocrResult.Equals(""))
                         {
                             content.Append(ocrResult).Append("\n");
                             countObject.OcrText = countObject.OcrText + ocrResult + "\n";
@@ -87,8 +89,10 @@ namespace WordCount
                             String status = "正在识别文档中图片里的文字 " + (i+1) + " / " + columnNodes.Count;
                             countObject.StatusText1 = status;
                             progressWatcher.Report(status);
-                            String ocrResult = OcrManager.getInstance().doOCR(uu.ImageData.ToImage(), progressWatcher, countObject.WhofilePathName);
-                            if (content != null && !content.Equals(""))
+                            System.Drawing.Image img = uu.ImageData.ToImage();
+                            String ocrResult = OcrManager.getInstance().doOCR(img, progressWatcher, countObject.WhofilePathName);
+                            img.Dispose();
+                            if (ocrResult != null && !ocrResult.Equals(""))
                             {
                                 content.Append(ocrResult).Append("\n");
                                 countObject.OcrText = countObject.OcrText + ocrResult + "\n";

@@ -27,6 +27,7 @@ namespace WordCount
                 FileStreamOneParam = new FileStream(countObject.WhofilePathName, FileMode.Open, FileAccess.Read);
                 Image img = Image.FromStream(FileStreamOneParam);
                 content = OcrManager.getInstance().doOCR(img, progressWatcher, countObject.WhofilePathName);
+                img.Dispose();
                 if (content!=null&&!content.Equals(""))
                 {
                     countObject.OcrText = countObject.OcrText + content + "\n";

@@ -73,6 +73,7 @@ namespace WordCount
                 countObject.clearState();
                 countObject.StatusText1 = "文档解析失败";
                 progressWatcher.Report("文档解析失败");
+                ppt.Dispose();
                 return "";
             }
             //获得图片中的文字
@@ -88,7 +89,7 @@ namespace WordCount
                         countObject.StatusText1 = status;
                         progressWatcher.Report(status);
                         String ocrResult = OcrManager.getInstance().doOCR(img.SystemImage, progressWatcher, countObject.WhofilePathName);
-                        if (result != null && !result.Equals(""))
+                        if (ocrResult != null && !ocrResult.Equals(""))
                         {
                             result.Append(ocrResult).Append("\n");
                             countObject.OcrText = countObject.OcrText + ocrResult + "\n";
@@ -104,6 +105,7 @@ namespace WordCount
                 }
                 
             } 
+            ppt.Dispose();
             return result.ToString();
         }
     }

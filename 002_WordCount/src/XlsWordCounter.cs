@@ -96,7 +96,8 @@ namespace WordCount
                                 continue;
                             }
                             String ocrResult = OcrManager.getInstance().doOCR(img, progressWatcher, countObject.WhofilePathName);
-                            if (stringBuilder != null && !stringBuilder.Equals(""))
+                            img.Dispose();
+                            if (ocrResult != null && !ocrResult.Equals(""))
                             {
                                 stringBuilder.Append(ocrResult).Append("\n");
                                 countObject.OcrText = countObject.OcrText + ocrResult + "\n";
@@ -115,6 +116,10 @@ namespace WordCount
                 progressWatcher.Report("读取文件遇到错误:" + e.Message);
                 stringBuilder.Clear();
                 return stringBuilder.ToString();
+            }
+            finally
+            {
+                workBook.Dispose();
             }
         }
         //get axis labels
