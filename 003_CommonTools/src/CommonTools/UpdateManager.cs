@@ -111,7 +111,7 @@ namespace CommonTools
         // ---------- 版本比较：解析为 System.Version 进行完整比较 ----------
 
         /// <summary>
-        /// 两个版本号都能解析为 Version 时按 Version 比较，否则退化为字符串比较。
+        /// 两个版本号都能解析为 Version 时按 Version 比较；a 不是版本号时视为相同，否则退化为字符串比较。
         /// </summary>
         private static int CompareVersion(string a, string b)
         {
@@ -120,7 +120,9 @@ namespace CommonTools
             {
                 return va.CompareTo(vb);
             }
-            // 兜底：无法解析为 Version 时退化为字符串比较
+            // 服务器答复不是版本号（如错误页）时不算新版本
+            if (!Version.TryParse(a?.Trim(), out va)) return 0;
+            // 兜底：本机版本无法解析为 Version 时退化为字符串比较
             return string.Compare(a, b, StringComparison.OrdinalIgnoreCase);
         }
 

@@ -59,7 +59,14 @@ namespace WordCount
             sl.SetDescription(description);
             IPersistFile persist = (IPersistFile)sl;
             string dp = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-            persist.Save(Path.Combine(dp, filename + ".lnk"), false);
+            try
+            {
+                persist.Save(Path.Combine(dp, filename + ".lnk"), false);
+            }
+            finally
+            {
+                Marshal.ReleaseComObject(sl);
+            }
         }
 
         /// <summary>
@@ -117,7 +124,7 @@ namespace WordCount
             {
                 string curDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
                 string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-                if (!IsRootOrDesktop(curDir) && Directory.Exists(desktop))
+                if (!IsRootOrDesktop(AppDomain.CurrentDomain.BaseDirectory) && Directory.Exists(desktop))
                 {
                     string[] lnks = Directory.GetFiles(desktop, "*.lnk", SearchOption.TopDirectoryOnly);
                     foreach (string lnk in lnks)
@@ -216,8 +223,11 @@ namespace WordCount
             Microsoft.Win32.RegistryKey r600915 = lm.OpenSubKey("SOFTWARE\\WOW6432Node\\Microsoft\\Office\\15.0\\Word\\InstallRoot");
             Microsoft.Win32.RegistryKey r600916 = lm.OpenSubKey("SOFTWARE\\WOW6432Node\\Microsoft\\Office\\16.0\\Word\\InstallRoot\\");
 
-            return r911 != null || r912 != null || r914 != null || r915 != null || r916 != null ||
+            bool installed = r911 != null || r912 != null || r914 != null || r915 != null || r916 != null ||
                    r600911 != null || r600912 != null || r600914 != null || r600915 != null || r600916 != null;
+            foreach (Microsoft.Win32.RegistryKey key in new[] { r911, r912, r914, r915, r916, r600911, r600912, r600914, r600915, r600916 })
+                if (key != null) key.Close();
+            return installed;
         }
     }
 }
