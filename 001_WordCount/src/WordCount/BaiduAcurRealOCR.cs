@@ -59,12 +59,12 @@ namespace WordCount
                 try
                 {
                     string path = "https://aip.baidubce.com/oauth/2.0/token";
-                    HttpClient client = new HttpClient();
+                    using HttpClient client = new HttpClient();
                     List<KeyValuePair<string, string>> param = new List<KeyValuePair<string, string>>();
                     param.Add(new KeyValuePair<string, string>("grant_type", "client_credentials"));
                     param.Add(new KeyValuePair<string, string>("client_id", baiduClientID));
                     param.Add(new KeyValuePair<string, string>("client_secret", baiduClientSecret));
-                    var result = client.PostAsync(CommonHelper.MapUrl(path), new FormUrlEncodedContent(param)).Result;
+                    using var result = client.PostAsync(CommonHelper.MapUrl(path), new FormUrlEncodedContent(param)).Result;
                     string json = result.Content.ReadAsStringAsync().Result;
                     JObject obj = JsonConvert.DeserializeObject(json) as JObject;
                     if (obj == null)
