@@ -151,8 +151,8 @@ namespace WordCount
             locationLayout.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 30));
             locationLayout.Padding = new System.Windows.Forms.Padding(4, 5, 4, 4);
 
-            // The icons are extracted on the first build only and kept for every later Show.
             pIcon = new System.Windows.Forms.PictureBox();
+            // The icons are extracted on the first build only and kept for every later Show.
             if (largeIcon == null)
             {
                 largeIcon = new nint[250];
