@@ -8,9 +8,11 @@ namespace Microsoft.Office.Interop.Word
 
     public interface Documents
     {
-        _Document Add(ref object a1, ref object a2, ref object a3, ref object a4);
-        _Document Open(ref object path, ref object a2, ref object a3, ref object a4, ref object a5, ref object a6, ref object a7, ref object a8,
-            ref object a9, ref object a10, ref object a11, ref object a12, ref object a13, ref object a14, ref object a15, ref object a16);
+        _Document Add(ref object Template, ref object NewTemplate, ref object DocumentType, ref object Visible);
+        _Document Open(ref object FileName, ref object ConfirmConversions, ref object ReadOnly, ref object AddToRecentFiles,
+            ref object PasswordDocument, ref object PasswordTemplate, ref object Revert, ref object WritePasswordDocument,
+            ref object WritePasswordTemplate, ref object Format, ref object Encoding, ref object Visible, ref object OpenAndRepair,
+            ref object DocumentDirection, ref object NoEncodingDialog, ref object XMLTransform);
     }
 
     public interface _Document
