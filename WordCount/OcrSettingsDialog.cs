@@ -58,7 +58,7 @@ namespace WordCount
             Put(youdao, new Label { Text = "应用密钥", AutoSize = true }, 10, 55, 80);
             Put(youdao, youdaoSecret, 100, 52, 220);
             Button youdaoTest = Put(youdao, new Button { Text = "测试" }, 330, 51, 60);
-            youdaoTest.Click += (s, e) => ShowTest(YoudaoRealOcr.testAvailablity(youdaoId.Text.Trim(), youdaoSecret.Text.Trim()), YoudaoRealOcr.LastError);
+            youdaoTest.Click += (s, e) => ShowTest(YoudaoRealOcr.testAvailability(youdaoId.Text.Trim(), youdaoSecret.Text.Trim()), YoudaoRealOcr.LastError);
             Put(youdao, youdaoText, 100, 85, 100);
             Put(youdao, youdaoTable, 210, 85, 100);
 

@@ -609,7 +609,7 @@ namespace WordCount
         {
 
         }
-        public static bool testAvailablity(string key, string secret)
+        public static bool testAvailability(string key, string secret)
         {
             LastError = "";
             if (key == null || secret == null || key.Trim().Length == 0 || secret.Trim().Length == 0)
