@@ -619,14 +619,14 @@ namespace WordCount
             }
             try
             {
-                using (Bitmap test_pic1 = new Bitmap(200, 60))
+                using (Bitmap testPic = new Bitmap(200, 60))
                 {
-                    using (Graphics g = Graphics.FromImage(test_pic1))
+                    using (Graphics g = Graphics.FromImage(testPic))
                     {
                         g.Clear(System.Drawing.Color.White);
 
                     }
-                    var paramDic = BuildParams(key, secret, test_pic1);
+                    var paramDic = BuildParams(key, secret, testPic);
                     var resTest = (JObject)JsonConvert.DeserializeObject(Post("https://openapi.youdao.com/ocrapi", paramDic));
                     if (resTest == null || resTest["errorCode"] == null)
                     {
