@@ -562,8 +562,8 @@ namespace WordCount
         {
             try
             {
-                byte[] _bytePic = CommonHelper.ImgToBytes(pic);
-                string param = "imgBase=data" + HttpUtility.UrlEncode(":image/jpeg;base64," + Convert.ToBase64String(_bytePic)) +
+                byte[] picBytes = CommonHelper.ImgToBytes(pic);
+                string param = "imgBase=data" + HttpUtility.UrlEncode(":image/jpeg;base64," + Convert.ToBase64String(picBytes)) +
                   "&lang=" + "auto" +
                "&company=";
 
