@@ -34,12 +34,12 @@ namespace WordCount
                 byte[] bytes = CommonHelper.ImgToBytes(pic);
                 var postData = string.Concat("image=data", HttpUtility.UrlEncode(":image/jpeg;base64," + Convert.ToBase64String(bytes)), "&image_url&type=", HttpUtility.UrlEncode("http://aip.baidubce.com/rest/2.0/ocr/v1/accurate_basic"), "&detect_direction=false");
 
-                var str = (JArray)((JObject)JsonConvert.DeserializeObject(CommonHelper.PostStrData("https://ai.baidu.com/aidemo",
+                var wordsResult = (JArray)((JObject)JsonConvert.DeserializeObject(CommonHelper.PostStrData("https://ai.baidu.com/aidemo",
                     postData, cookies.ToString(), "http://ai.baidu.com/tech/ocr/general")))["data"]["words_result"];
                 string result = "";
-                for (int i = 0; i < str.Count; i++)
+                for (int i = 0; i < wordsResult.Count; i++)
                 {
-                    result += ((JObject)str[i]).GetValue("words").ToString() + " ";
+                    result += ((JObject)wordsResult[i]).GetValue("words").ToString() + " ";
                 }
                 return result;
             }
