@@ -149,7 +149,7 @@ namespace WordCount
                     }
                     foreach (JToken it in words_result)
                     {
-                        builder.Append(((JToken)it["words"]).ToString() + " ");
+                        builder.Append(it["words"].ToString() + " ");
                         JToken loc = it["location"];
                         if (loc != null)
                         {
