@@ -27,8 +27,7 @@ namespace WordCount
                 StringBuilder cookies = new StringBuilder();
                 foreach (string url in urls)
                 {
-                    string cookie = CommonHelper.GetHtmlContent(url, 0, null).Cookie;
-                    cookies.Append(cookie).Append("; ");
+                    cookies.Append(CommonHelper.GetHtmlContent(url, 0, null).Cookie).Append("; ");
                     Thread.Sleep(500 + (int)(100 * new Random().NextDouble()));
                 }
                 byte[] bytes = CommonHelper.ImgToBytes(pic);
