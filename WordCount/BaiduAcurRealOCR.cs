@@ -127,8 +127,7 @@ namespace WordCount
                     {
                         parameters.Add(pair.Key + "=" + pair.Value);
                     }
-                    string par = string.Join("&", parameters.ToArray());
-                    string result = HttpHelper.HttpPost(url, par);
+                    string result = HttpHelper.HttpPost(url, string.Join("&", parameters.ToArray()));
                     StringBuilder builder = new StringBuilder();
 
                     JObject obj = JsonConvert.DeserializeObject(result) as JObject;
