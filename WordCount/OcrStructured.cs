@@ -65,9 +65,9 @@ namespace WordCount
                 return YoudaoOcr;
             switch (OcrSettings.BaiduEndpoint)
             {
-                case "general_basic": return BaiduGeneral;
-                case "general": return BaiduGeneralBox;
-                case "accurate": return BaiduAccurateBox;
+                case BaiduAcurRealOcr.EndpointStandard: return BaiduGeneral;
+                case BaiduAcurRealOcr.EndpointStandardBox: return BaiduGeneralBox;
+                case BaiduAcurRealOcr.EndpointHighAccuracyBox: return BaiduAccurateBox;
                 default: return BaiduAccurate;
             }
         }
