@@ -440,14 +440,14 @@ namespace WordCount
                 {
                     JObject obj = JObject.Parse(File.ReadAllText(jsonPath, Encoding.UTF8));
                     if (obj["hash"] == null || obj["hash"].ToString() != hash) continue;
-                    bool textChanged = obj["engine"] == null || obj["engine"].ToString() != engine;
-                    if (textChanged)
+                    bool engineChanged = obj["engine"] == null || obj["engine"].ToString() != engine;
+                    if (engineChanged)
                     {
                         obj["engine"] = engine;
                         obj["text"] = text ?? "";
                         obj["lines"] = LinesToJson(lines, scale);
                     }
-                    if (table != null && (textChanged || obj["table"] == null)) obj["table"] = TableToJson(table, scale);
+                    if (table != null && (engineChanged || obj["table"] == null)) obj["table"] = TableToJson(table, scale);
                     File.WriteAllText(jsonPath, obj.ToString(), Encoding.UTF8);
                 }
                 catch { continue; }
