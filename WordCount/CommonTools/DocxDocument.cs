@@ -98,14 +98,14 @@ namespace CommonTools
                 for (int c = 0; c < row.Cells.Count && c < cols;)
                 {
                     DocxCell cell = row.Cells[c];
-                    bool goOn = cell.RowSpan == 0;
-                    int span = Math.Min(cols - c, Math.Max(1, goOn ? above[c] : cell.ColSpan));
-                    if (!goOn) above[c] = span;
+                    bool continuesMerge = cell.RowSpan == 0;
+                    int span = Math.Min(cols - c, Math.Max(1, continuesMerge ? above[c] : cell.ColSpan));
+                    if (!continuesMerge) above[c] = span;
                     TableCellProperties cp = new TableCellProperties(new TableCellWidth { Width = (width * span).ToString(), Type = TableWidthUnitValues.Dxa });
                     if (span > 1) cp.Append(new GridSpan { Val = span });
-                    if (goOn) cp.Append(new VerticalMerge());
+                    if (continuesMerge) cp.Append(new VerticalMerge());
                     else if (cell.RowSpan > 1) cp.Append(new VerticalMerge { Val = MergedCellValues.Restart });
-                    tr.Append(new TableCell(cp, new Paragraph(MakeRun(goOn ? "" : cell.Text, cell.FontSize, cell.Bold))));
+                    tr.Append(new TableCell(cp, new Paragraph(MakeRun(continuesMerge ? "" : cell.Text, cell.FontSize, cell.Bold))));
                     c += span;
                 }
                 table.Append(tr);
