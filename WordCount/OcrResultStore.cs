@@ -188,10 +188,10 @@ namespace WordCount
             if (size < 0 || size > HashLimit) return "";
             lock (StampLock)
             {
-                StampMemo memoed;
-                if (ContentHashes.TryGetValue(memo, out memoed) &&
-                    (DateTime.UtcNow - memoed.At).TotalSeconds < MemoSeconds)
-                    return memoed.Hash;
+                StampMemo cached;
+                if (ContentHashes.TryGetValue(memo, out cached) &&
+                    (DateTime.UtcNow - cached.At).TotalSeconds < MemoSeconds)
+                    return cached.Hash;
             }
             string hash = "";
             try
