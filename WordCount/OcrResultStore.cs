@@ -245,8 +245,8 @@ namespace WordCount
                 if (dir.Length == 0) return;
                 if (Directory.Exists(dir))
                 {
-                    foreach (string n in Directory.GetFiles(dir, "img-*")) { try { File.Delete(n); } catch { } }
-                    foreach (string n in Directory.GetFiles(dir, "*_OCR*.docx")) { try { File.Delete(n); } catch { } }
+                    foreach (string file in Directory.GetFiles(dir, "img-*")) { try { File.Delete(file); } catch { } }
+                    foreach (string file in Directory.GetFiles(dir, "*_OCR*.docx")) { try { File.Delete(file); } catch { } }
                 }
                 Directory.CreateDirectory(dir);
                 WriteMeta(dir, sourcePath);
