@@ -135,9 +135,9 @@ namespace WordCount
             frmMessage.Dock = DockStyle.Fill;
             frmMessage.TextAlign = ContentAlignment.MiddleCenter;
 
-            System.Windows.Forms.Label titleTest = new System.Windows.Forms.Label();
-            titleTest.Size = titleTest.MinimumSize = titleTest.MaximumSize = new System.Drawing.Size(20, 20);
-            titleTest.Dock = DockStyle.Fill;
+            System.Windows.Forms.Label spacer = new System.Windows.Forms.Label();
+            spacer.Size = spacer.MinimumSize = spacer.MaximumSize = new System.Drawing.Size(20, 20);
+            spacer.Dock = DockStyle.Fill;
 
 
             System.Windows.Forms.TableLayoutPanel locationLayout = new System.Windows.Forms.TableLayoutPanel();
@@ -171,7 +171,7 @@ namespace WordCount
             
             locationLayout.Controls.Add(pIcon);
             locationLayout.Controls.Add(frmMessage);
-            locationLayout.Controls.Add(titleTest);
+            locationLayout.Controls.Add(spacer);
             tableLayoutPanel.Controls.Add(locationLayout);
             tableLayoutPanel.Controls.Add(flpButtons);
             newMessageBox.Controls.Add(tableLayoutPanel);
