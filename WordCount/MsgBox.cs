@@ -217,8 +217,7 @@ namespace WordCount
             IconStatements(MIcon);
             // The extracted icon is scaled to a 38x38 bitmap for the picture box. FitToMessage
             // runs after the text is set because it measures frmMessage.Text.
-            System.Drawing.Image myImage = new System.Drawing.Bitmap(frmIcon.ToBitmap(), 38, 38);
-            pIcon.Image = myImage;
+            pIcon.Image = new System.Drawing.Bitmap(frmIcon.ToBitmap(), 38, 38);
             FitToMessage();
             newMessageBox.ShowDialog();
             newMessageBox.Dispose();
