@@ -17,7 +17,7 @@ namespace WordCount
     {
         private System.Windows.Forms.ProgressBar progressBar1;
         private System.Windows.Forms.Label progText1;
-        private System.Windows.Forms.Button button1;
+        private System.Windows.Forms.Button stopButton;
         private System.Windows.Forms.Label progText2;
 
         private System.ComponentModel.IContainer components;
@@ -109,14 +109,14 @@ namespace WordCount
 
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void stopButton_Click(object sender, EventArgs e)
         {
             progressor.NeedStop = true;
             // The marquee shows activity with no position while the stop is pending. Disabling the
             // button keeps the stop request to a single press.
             progressBar1.Style = ProgressBarStyle.Marquee;
-            button1.Enabled = false;
-            button1.Text = progText1.Text = "正在停止...";
+            stopButton.Enabled = false;
+            stopButton.Text = progText1.Text = "正在停止...";
         }
 
         private void progressBar2_Click(object sender, EventArgs e)
@@ -132,8 +132,8 @@ namespace WordCount
         private void ProgressDlg_FormClosed(object sender, FormClosedEventArgs e)
         {
             progressBar1.Style = ProgressBarStyle.Continuous;
-            button1.Enabled = true;
-            button1.Text = progText1.Text = "停止";
+            stopButton.Enabled = true;
+            stopButton.Text = progText1.Text = "停止";
             // Clearing the flag lets a reused dialog start the next run without stopping at once.
             needStop = false;
         }
@@ -143,7 +143,7 @@ namespace WordCount
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(ProgressDlg));
             this.progressBar1 = new System.Windows.Forms.ProgressBar();
             this.progText1 = new System.Windows.Forms.Label();
-            this.button1 = new System.Windows.Forms.Button();
+            this.stopButton = new System.Windows.Forms.Button();
             this.progText2 = new System.Windows.Forms.Label();
             this.filename = new System.Windows.Forms.Label();
             this.SuspendLayout();
@@ -165,16 +165,16 @@ namespace WordCount
             this.progText1.Size = new System.Drawing.Size(100, 16);
             this.progText1.TabIndex = 1;
             // 
-            // button1
+            // stopButton
             // 
-            this.button1.Location = new System.Drawing.Point(174, 64);
-            this.button1.Margin = new System.Windows.Forms.Padding(2);
-            this.button1.Name = "button1";
-            this.button1.Size = new System.Drawing.Size(56, 31);
-            this.button1.TabIndex = 2;
-            this.button1.Text = "停止";
-            this.button1.UseVisualStyleBackColor = true;
-            this.button1.Click += new System.EventHandler(this.button1_Click);
+            this.stopButton.Location = new System.Drawing.Point(174, 64);
+            this.stopButton.Margin = new System.Windows.Forms.Padding(2);
+            this.stopButton.Name = "stopButton";
+            this.stopButton.Size = new System.Drawing.Size(56, 31);
+            this.stopButton.TabIndex = 2;
+            this.stopButton.Text = "停止";
+            this.stopButton.UseVisualStyleBackColor = true;
+            this.stopButton.Click += new System.EventHandler(this.stopButton_Click);
             // 
             // progText2
             // 
@@ -202,7 +202,7 @@ namespace WordCount
             this.ControlBox = false;
             this.Controls.Add(this.filename);
             this.Controls.Add(this.progText2);
-            this.Controls.Add(this.button1);
+            this.Controls.Add(this.stopButton);
             this.Controls.Add(this.progText1);
             this.Controls.Add(this.progressBar1);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
