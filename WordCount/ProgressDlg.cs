@@ -15,7 +15,7 @@ namespace WordCount
 {
     public class ProgressDlg : System.Windows.Forms.Form
     {
-        private System.Windows.Forms.ProgressBar progressBar1;
+        private System.Windows.Forms.ProgressBar progressBar;
         private System.Windows.Forms.Label progText1;
         private System.Windows.Forms.Button stopButton;
         private System.Windows.Forms.Label progText2;
@@ -51,12 +51,12 @@ namespace WordCount
 
         public int ProgressValue
         {
-            get { return progressBar1.Value; }
+            get { return progressBar.Value; }
             set
             {
                 // ProgressBar.Value throws outside Minimum..Maximum, so set progressMaxValue
                 // before assigning values near the top.
-                progressBar1.Value = value;
+                progressBar.Value = value;
             }
         }
 
@@ -78,10 +78,10 @@ namespace WordCount
         }
         public int progressMaxValue
         {
-            get { return progressBar1.Maximum; }
+            get { return progressBar.Maximum; }
             set
             {
-                progressBar1.Maximum = value;
+                progressBar.Maximum = value;
             }
         }
         /// <summary>
@@ -114,7 +114,7 @@ namespace WordCount
             progressor.NeedStop = true;
             // The marquee shows activity with no position while the stop is pending. Disabling the
             // button keeps the stop request to a single press.
-            progressBar1.Style = ProgressBarStyle.Marquee;
+            progressBar.Style = ProgressBarStyle.Marquee;
             stopButton.Enabled = false;
             stopButton.Text = progText1.Text = "正在停止...";
         }
@@ -131,7 +131,7 @@ namespace WordCount
 
         private void ProgressDlg_FormClosed(object sender, FormClosedEventArgs e)
         {
-            progressBar1.Style = ProgressBarStyle.Continuous;
+            progressBar.Style = ProgressBarStyle.Continuous;
             stopButton.Enabled = true;
             stopButton.Text = progText1.Text = "停止";
             // Clearing the flag lets a reused dialog start the next run without stopping at once.
@@ -141,21 +141,21 @@ namespace WordCount
         private void InitializeComponent()
         {
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(ProgressDlg));
-            this.progressBar1 = new System.Windows.Forms.ProgressBar();
+            this.progressBar = new System.Windows.Forms.ProgressBar();
             this.progText1 = new System.Windows.Forms.Label();
             this.stopButton = new System.Windows.Forms.Button();
             this.progText2 = new System.Windows.Forms.Label();
             this.filename = new System.Windows.Forms.Label();
             this.SuspendLayout();
             // 
-            // progressBar1
+            // progressBar
             // 
-            this.progressBar1.Location = new System.Drawing.Point(64, 51);
-            this.progressBar1.Margin = new System.Windows.Forms.Padding(2);
-            this.progressBar1.Name = "progressBar1";
-            this.progressBar1.Size = new System.Drawing.Size(264, 8);
-            this.progressBar1.Style = System.Windows.Forms.ProgressBarStyle.Continuous;
-            this.progressBar1.TabIndex = 0;
+            this.progressBar.Location = new System.Drawing.Point(64, 51);
+            this.progressBar.Margin = new System.Windows.Forms.Padding(2);
+            this.progressBar.Name = "progressBar";
+            this.progressBar.Size = new System.Drawing.Size(264, 8);
+            this.progressBar.Style = System.Windows.Forms.ProgressBarStyle.Continuous;
+            this.progressBar.TabIndex = 0;
             // 
             // progText1
             // 
@@ -204,7 +204,7 @@ namespace WordCount
             this.Controls.Add(this.progText2);
             this.Controls.Add(this.stopButton);
             this.Controls.Add(this.progText1);
-            this.Controls.Add(this.progressBar1);
+            this.Controls.Add(this.progressBar);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
             this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
             this.Margin = new System.Windows.Forms.Padding(2);
