@@ -50,13 +50,13 @@ namespace WordCount
             }
         }
 
-        public void record(string message, LEVEL eRROR)
+        public void record(string message, LEVEL level)
         {
             if (message != null && !message.Equals("") && sw != null)
             {
                 lock (logLock)
                 {
-                    sw.WriteLine(DateTime.Now.ToString() + " " + eRROR.ToString() + " " + message);
+                    sw.WriteLine(DateTime.Now.ToString() + " " + level.ToString() + " " + message);
                     sw.Flush();
                 }
             }
