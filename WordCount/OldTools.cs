@@ -168,16 +168,16 @@ namespace WordCount
             return s;
         }
 
-        private static List<string> _GetAllFilesFromPath(string path, string filter, bool isTiGui = true)
+        private static List<string> _GetAllFilesFromPath(string path, string filter, bool recursive = true)
         {
             List<string> l = new List<string>();
             if (!Directory.Exists(path)) return l;
-            if (isTiGui)
+            if (recursive)
             {
                 // 递归搜子目录
                 foreach (string dir in Directory.GetDirectories(path))
                 {
-                    l.AddRange(GetAllFilesFromPath(dir, filter, isTiGui));
+                    l.AddRange(GetAllFilesFromPath(dir, filter, recursive));
                 }
             }
             string[] allfiles = Directory.GetFiles(path, filter);
@@ -185,7 +185,7 @@ namespace WordCount
             return l;
         }
 
-        public static List<string> GetAllFilesFromPath(string path, string filters, bool isTiGui = true)
+        public static List<string> GetAllFilesFromPath(string path, string filters, bool recursive = true)
         {
             List<string> l = new List<string>();
             if (!string.IsNullOrWhiteSpace(filters))
@@ -193,7 +193,7 @@ namespace WordCount
                 string[] extsplit = filters.Split(new[] { ",", "|" }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (string s in extsplit)
                 {
-                    List<string> tmp = _GetAllFilesFromPath(path, s, isTiGui);
+                    List<string> tmp = _GetAllFilesFromPath(path, s, recursive);
                     foreach (string sl in tmp)
                         l.Add(sl);
                 }
@@ -201,7 +201,7 @@ namespace WordCount
             }
             else
             {
-                return GetAllFilesFromPath(path, "*.*", isTiGui);
+                return GetAllFilesFromPath(path, "*.*", recursive);
             }
         }
 
