@@ -211,21 +211,21 @@ namespace WordCount
         public static bool CheckOfficeInstalled()
         {
             Microsoft.Win32.RegistryKey lm = Microsoft.Win32.Registry.LocalMachine;
-            Microsoft.Win32.RegistryKey r911 = lm.OpenSubKey("SOFTWARE\\Microsoft\\Office\\11.0\\Word\\InstallRoot\\");
-            Microsoft.Win32.RegistryKey r912 = lm.OpenSubKey("SOFTWARE\\Microsoft\\Office\\12.0\\Word\\InstallRoot\\");
-            Microsoft.Win32.RegistryKey r914 = lm.OpenSubKey("SOFTWARE\\Microsoft\\Office\\14.0\\Word\\InstallRoot\\");
-            Microsoft.Win32.RegistryKey r915 = lm.OpenSubKey("SOFTWARE\\Microsoft\\Office\\15.0\\Word\\InstallRoot");
-            Microsoft.Win32.RegistryKey r916 = lm.OpenSubKey("SOFTWARE\\Microsoft\\Office\\16.0\\Word\\InstallRoot\\");
+            Microsoft.Win32.RegistryKey word11 = lm.OpenSubKey("SOFTWARE\\Microsoft\\Office\\11.0\\Word\\InstallRoot\\");
+            Microsoft.Win32.RegistryKey word12 = lm.OpenSubKey("SOFTWARE\\Microsoft\\Office\\12.0\\Word\\InstallRoot\\");
+            Microsoft.Win32.RegistryKey word14 = lm.OpenSubKey("SOFTWARE\\Microsoft\\Office\\14.0\\Word\\InstallRoot\\");
+            Microsoft.Win32.RegistryKey word15 = lm.OpenSubKey("SOFTWARE\\Microsoft\\Office\\15.0\\Word\\InstallRoot");
+            Microsoft.Win32.RegistryKey word16 = lm.OpenSubKey("SOFTWARE\\Microsoft\\Office\\16.0\\Word\\InstallRoot\\");
 
-            Microsoft.Win32.RegistryKey r600911 = lm.OpenSubKey("SOFTWARE\\WOW6432Node\\Microsoft\\Office\\11.0\\Word\\InstallRoot\\");
-            Microsoft.Win32.RegistryKey r600912 = lm.OpenSubKey("SOFTWARE\\WOW6432Node\\Microsoft\\Office\\12.0\\Word\\InstallRoot\\");
-            Microsoft.Win32.RegistryKey r600914 = lm.OpenSubKey("SOFTWARE\\WOW6432Node\\Microsoft\\Office\\14.0\\Word\\InstallRoot\\");
-            Microsoft.Win32.RegistryKey r600915 = lm.OpenSubKey("SOFTWARE\\WOW6432Node\\Microsoft\\Office\\15.0\\Word\\InstallRoot");
-            Microsoft.Win32.RegistryKey r600916 = lm.OpenSubKey("SOFTWARE\\WOW6432Node\\Microsoft\\Office\\16.0\\Word\\InstallRoot\\");
+            Microsoft.Win32.RegistryKey word11Wow = lm.OpenSubKey("SOFTWARE\\WOW6432Node\\Microsoft\\Office\\11.0\\Word\\InstallRoot\\");
+            Microsoft.Win32.RegistryKey word12Wow = lm.OpenSubKey("SOFTWARE\\WOW6432Node\\Microsoft\\Office\\12.0\\Word\\InstallRoot\\");
+            Microsoft.Win32.RegistryKey word14Wow = lm.OpenSubKey("SOFTWARE\\WOW6432Node\\Microsoft\\Office\\14.0\\Word\\InstallRoot\\");
+            Microsoft.Win32.RegistryKey word15Wow = lm.OpenSubKey("SOFTWARE\\WOW6432Node\\Microsoft\\Office\\15.0\\Word\\InstallRoot");
+            Microsoft.Win32.RegistryKey word16Wow = lm.OpenSubKey("SOFTWARE\\WOW6432Node\\Microsoft\\Office\\16.0\\Word\\InstallRoot\\");
 
-            bool installed = r911 != null || r912 != null || r914 != null || r915 != null || r916 != null ||
-                   r600911 != null || r600912 != null || r600914 != null || r600915 != null || r600916 != null;
-            foreach (Microsoft.Win32.RegistryKey key in new[] { r911, r912, r914, r915, r916, r600911, r600912, r600914, r600915, r600916 })
+            bool installed = word11 != null || word12 != null || word14 != null || word15 != null || word16 != null ||
+                   word11Wow != null || word12Wow != null || word14Wow != null || word15Wow != null || word16Wow != null;
+            foreach (Microsoft.Win32.RegistryKey key in new[] { word11, word12, word14, word15, word16, word11Wow, word12Wow, word14Wow, word15Wow, word16Wow })
                 if (key != null) key.Close();
             return installed;
         }
