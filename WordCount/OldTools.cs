@@ -126,8 +126,7 @@ namespace WordCount
                 string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                 if (!IsRootOrDesktop(AppDomain.CurrentDomain.BaseDirectory) && Directory.Exists(desktop))
                 {
-                    string[] lnks = Directory.GetFiles(desktop, "*.lnk", SearchOption.TopDirectoryOnly);
-                    foreach (string lnk in lnks)
+                    foreach (string lnk in Directory.GetFiles(desktop, "*.lnk", SearchOption.TopDirectoryOnly))
                     {
                         // 当前版本快捷方式跳过（后面刷新它）
                         if (Path.GetFileNameWithoutExtension(lnk).Equals(shortcutName, StringComparison.OrdinalIgnoreCase))
@@ -180,8 +179,7 @@ namespace WordCount
                     l.AddRange(GetAllFilesFromPath(dir, filter, recursive));
                 }
             }
-            string[] allfiles = Directory.GetFiles(path, filter);
-            l.AddRange(allfiles);
+            l.AddRange(Directory.GetFiles(path, filter));
             return l;
         }
 
@@ -193,9 +191,8 @@ namespace WordCount
                 string[] extsplit = filters.Split(new[] { ",", "|" }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (string s in extsplit)
                 {
-                    List<string> tmp = _GetAllFilesFromPath(path, s, recursive);
-                    foreach (string sl in tmp)
-                        l.Add(sl);
+                    foreach (string file in _GetAllFilesFromPath(path, s, recursive))
+                        l.Add(file);
                 }
                 return l;
             }
