@@ -188,8 +188,7 @@ namespace WordCount
             List<string> l = new List<string>();
             if (!string.IsNullOrWhiteSpace(filters))
             {
-                string[] extsplit = filters.Split(new[] { ",", "|" }, StringSplitOptions.RemoveEmptyEntries);
-                foreach (string s in extsplit)
+                foreach (string s in filters.Split(new[] { ",", "|" }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     foreach (string file in _GetAllFilesFromPath(path, s, recursive))
                         l.Add(file);
