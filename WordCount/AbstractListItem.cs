@@ -12,7 +12,7 @@ namespace WordCount
 
     public abstract class AbstractListItem : Node,IOSANode
     {
-        public const int FIELD_WHO_FILE_PATH_NAME = 1;
+        public const int FIELD_FULL_PATH_NAME = 1;
         public const int FIELD_FILE_NAME = 2;
         public const int FIELD_EXTENSION = 3;
         public const int FIELD_FILE_SIZE = 4;

@@ -20,7 +20,7 @@ namespace WordCount
         public const int TYPE_TXT = 10;
         public const int TYPE_PNG = 11;
 
-        private String whofilePathName;
+        private String fullPathName;
         private String fileName;
         private String extension;
         private long fileSize;
@@ -44,7 +44,7 @@ namespace WordCount
         [DllImport("shlwapi.dll", CharSet = CharSet.Unicode)]
         private static extern int StrCmpLogicalW(String psz1, String psz2);
         public Image TypeImage { get => typeImage; set => typeImage = value; }
-        public string WhofilePathName { get => whofilePathName; set => whofilePathName = value; }
+        public string FullPathName { get => fullPathName; set => fullPathName = value; }
         public string FileName { get => fileName; set => fileName = value; }
         public long FileSize
         {
@@ -72,7 +72,7 @@ namespace WordCount
 
         public CountObject(String wholeFilePathName)
         {
-            whofilePathName = Path.GetFullPath(wholeFilePathName);
+            fullPathName = Path.GetFullPath(wholeFilePathName);
             extension = Path.GetExtension(wholeFilePathName).ToLower();
             fileName = Path.GetFileName(wholeFilePathName);
 
@@ -193,7 +193,7 @@ namespace WordCount
         }
         public override string ToString()
         {
-            return WhofilePathName + "\t" + fileSizeStr + "\t" + TotalWordCount.ToString() + "\t" + CharacterCount.ToString() + "\t"
+            return FullPathName + "\t" + fileSizeStr + "\t" + TotalWordCount.ToString() + "\t" + CharacterCount.ToString() + "\t"
                 + NonAsianWordCount.ToString() + "\t" + AsianWordCount.ToString() + "\t" + PageCount.ToString() + "\t"
                 + StatusText1 + "\t" + FileRevDatetimeStr;
 

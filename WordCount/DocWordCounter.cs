@@ -21,7 +21,7 @@ namespace WordCount
             StringBuilder content = new StringBuilder();
             Document doc = null;
             try { 
-                doc = new Document(countObject.WhofilePathName);
+                doc = new Document(countObject.FullPathName);
             }catch(Exception)
             {
                 countObject.StatusText1 = "文档正被别的程序编辑,已跳过";
@@ -42,7 +42,7 @@ namespace WordCount
                         countObject.StatusText1 = status;
                         progressWatcher.Report(status);
                         System.Drawing.Image img = uu.ImageData.ToImage();
-                        String ocrResult = OcrManager.getInstance().doOCR(img, progressWatcher, countObject.WhofilePathName);
+                        String ocrResult = OcrManager.getInstance().doOCR(img, progressWatcher, countObject.FullPathName);
                         img.Dispose();
                         if (ocrResult != null && !ocrResult.Equals(""))
                         {
@@ -77,7 +77,7 @@ namespace WordCount
             Document doc = null;
             try
             {
-                doc = new Document(countObject.WhofilePathName);
+                doc = new Document(countObject.FullPathName);
                 if (IniHelper.GetValue("COUNT_TYPE", "doOCR").Equals("yes"))
                 {
                     NodeCollection columnNodes = doc.GetChildNodes(NodeType.Shape, true);
@@ -90,7 +90,7 @@ namespace WordCount
                             countObject.StatusText1 = status;
                             progressWatcher.Report(status);
                             System.Drawing.Image img = uu.ImageData.ToImage();
-                            String ocrResult = OcrManager.getInstance().doOCR(img, progressWatcher, countObject.WhofilePathName);
+                            String ocrResult = OcrManager.getInstance().doOCR(img, progressWatcher, countObject.FullPathName);
                             img.Dispose();
                             if (ocrResult != null && !ocrResult.Equals(""))
                             {
@@ -117,7 +117,7 @@ namespace WordCount
                 object Nothing = Missing.Value;
                 Word.Application oWord = GetWordAppInstance();
                 oWord.Documents.Add(ref Nothing, ref Nothing, ref Nothing, ref Nothing);
-                object openpath = countObject.WhofilePathName;
+                object openpath = countObject.FullPathName;
                 object isUpdateLinks = true;
                 object isReadonly = false;
 

@@ -246,7 +246,7 @@ namespace WordCount
                 FolderNode folderNode = new FolderNode(directory);
                 if (addItemsByFolder(folderNode, directory))
                 {
-                    folderNode.WhofilePathName = directory;
+                    folderNode.FullPathName = directory;
                     hasOffice = true;
                     parentNode.Nodes.Add(folderNode);
                     if (parentNode is FolderNode)

@@ -20,7 +20,7 @@ namespace WordCount
         static extern int StrCmpLogicalW(string psz1, string psz2);
 
 
-        private string whofilePathName;
+        private string fullPathName;
 		private long fileSize;
 		private string fileSizeStr;
 		private DateTime fileCreateDatetime;
@@ -45,7 +45,7 @@ namespace WordCount
 		}
 
 		public override string ToString() {
-			return WhofilePathName;
+			return FullPathName;
 		}
         public System.Drawing.Image TypeImage
         {
@@ -58,15 +58,15 @@ namespace WordCount
                 typeImage = value;
             }
         }
-        public string WhofilePathName
+        public string FullPathName
 		{
 			get
 			{
-				return whofilePathName;
+				return fullPathName;
 			}
 			set
 			{
-				whofilePathName = value;
+				fullPathName = value;
 			}
 		}
 		public long FileSize
@@ -172,7 +172,7 @@ namespace WordCount
 				switch(sortColumnType)
 				{
 					case 2:			// File name
-						return StrCmpLogicalW(this.WhofilePathName , node1.WhofilePathName);
+						return StrCmpLogicalW(this.FullPathName , node1.FullPathName);
                     case 3:			// Description
 						return 0;
 					case 4:			// Size bytes
@@ -229,7 +229,7 @@ namespace WordCount
 		{
 			switch(filedType)
 			{
-				case 2: return WhofilePathName;
+				case 2: return FullPathName;
 				case 3: return null;
 				case 4: return  null;
 				case 5: return  FileSizeStr;

@@ -24,9 +24,9 @@ namespace WordCount
             {
                 countObject.StatusText1 = "正在识别图片中的文字";
                 progressWatcher.Report("正在识别图片中的文字");               
-                FileStreamOneParam = new FileStream(countObject.WhofilePathName, FileMode.Open, FileAccess.Read);
+                FileStreamOneParam = new FileStream(countObject.FullPathName, FileMode.Open, FileAccess.Read);
                 Image img = Image.FromStream(FileStreamOneParam);
-                content = OcrManager.getInstance().doOCR(img, progressWatcher, countObject.WhofilePathName);
+                content = OcrManager.getInstance().doOCR(img, progressWatcher, countObject.FullPathName);
                 img.Dispose();
                 if (content!=null&&!content.Equals(""))
                 {

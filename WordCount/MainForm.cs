@@ -219,11 +219,11 @@ namespace WordCount
         {
             CountObject countObject = SelectedFile();
             if (countObject == null) return;
-            using (SaveFileDialog dlg = new SaveFileDialog { Filter = "Word 文档(*.docx)|*.docx", FileName = OcrExporter.DefaultFileName(countObject.WhofilePathName) })
+            using (SaveFileDialog dlg = new SaveFileDialog { Filter = "Word 文档(*.docx)|*.docx", FileName = OcrExporter.DefaultFileName(countObject.FullPathName) })
             {
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
                 string error;
-                MsgBox.Show(OcrExporter.Export(countObject.WhofilePathName, dlg.FileName, out error) ? "已导出到 " + dlg.FileName : error, "导出识别结果");
+                MsgBox.Show(OcrExporter.Export(countObject.FullPathName, dlg.FileName, out error) ? "已导出到 " + dlg.FileName : error, "导出识别结果");
             }
         }
 
@@ -232,7 +232,7 @@ namespace WordCount
             CountObject countObject = SelectedFile();
             if (countObject == null) return;
             string path, error;
-            if (OcrExporter.ExportToCache(countObject.WhofilePathName, out path, out error)) UrlDialog.OpenOrShow(path);
+            if (OcrExporter.ExportToCache(countObject.FullPathName, out path, out error)) UrlDialog.OpenOrShow(path);
             else MsgBox.Show(error, "预览识别结果");
         }
     }

@@ -42,7 +42,7 @@ namespace WordCount
             PdfReader reader = null;
             try
             {
-                reader = new PdfReader(countObject.WhofilePathName);
+                reader = new PdfReader(countObject.FullPathName);
                 pdf = new PdfDocument(reader);
             }catch(Exception)
             {
@@ -144,7 +144,7 @@ namespace WordCount
                 ImageRenderInfo base64imageinfo=(ImageRenderInfo)data;
                 Stream memStream = new MemoryStream(base64imageinfo.GetImage().GetImageBytes());
                 Image imgg = Image.FromStream(memStream);
-                string resultOcr=OcrManager.getInstance().doOCR(imgg, progressWatcher, co==null?null:co.WhofilePathName);
+                string resultOcr=OcrManager.getInstance().doOCR(imgg, progressWatcher, co==null?null:co.FullPathName);
                 if (resultOcr == null)//ocr fail
                 {
                     errorOccured = true;

@@ -20,7 +20,7 @@ namespace WordCount
             {
                 countObject.StatusText1 = "正在打开文档";
                 progressWatcher.Report("正在打开文档");
-                ppt = new Presentation(countObject.WhofilePathName);
+                ppt = new Presentation(countObject.FullPathName);
             }
             catch (Exception)
             {
@@ -88,7 +88,7 @@ namespace WordCount
                         String status = "正在读取文档中图片里的文字 " + (i + 1) + " / " + Images.Count;
                         countObject.StatusText1 = status;
                         progressWatcher.Report(status);
-                        String ocrResult = OcrManager.getInstance().doOCR(img.SystemImage, progressWatcher, countObject.WhofilePathName);
+                        String ocrResult = OcrManager.getInstance().doOCR(img.SystemImage, progressWatcher, countObject.FullPathName);
                         if (ocrResult != null && !ocrResult.Equals(""))
                         {
                             result.Append(ocrResult).Append("\n");

@@ -14,7 +14,7 @@ namespace WordCount
             {
                 countObject.StatusText1 = "正在读取文档中的文字";
                 progressWatcher.Report("正在读取文档中的文字");
-                content = File.ReadAllText(countObject.WhofilePathName, Encoding.Default);
+                content = File.ReadAllText(countObject.FullPathName, Encoding.Default);
             }
             catch (Exception)
             {

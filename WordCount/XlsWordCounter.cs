@@ -20,7 +20,7 @@ namespace WordCount
             Workbook workBook = null;
             try
             { 
-                workBook = new Workbook(countObject.WhofilePathName);
+                workBook = new Workbook(countObject.FullPathName);
             }
             catch (Exception)
             {
@@ -95,7 +95,7 @@ namespace WordCount
                             {
                                 continue;
                             }
-                            String ocrResult = OcrManager.getInstance().doOCR(img, progressWatcher, countObject.WhofilePathName);
+                            String ocrResult = OcrManager.getInstance().doOCR(img, progressWatcher, countObject.FullPathName);
                             img.Dispose();
                             if (ocrResult != null && !ocrResult.Equals(""))
                             {

@@ -40,7 +40,7 @@ namespace WordCount.Tests
             Node root = model.getRootNode();
             Assert.Equal(2, root.Nodes.Count);                 //没有可统计文件的文件夹不加入
             FolderNode folder = root.Nodes.OfType<FolderNode>().Single();
-            Assert.Equal(Path.Combine(dir, "sub"), folder.WhofilePathName);
+            Assert.Equal(Path.Combine(dir, "sub"), folder.FullPathName);
             Assert.Equal(new[] { "a.txt", "b.pdf", "c.pptx" }, folder.Nodes.Cast<CountObject>().Select(c => c.FileName).OrderBy(n => n));
             Assert.Equal(8, folder.FileSize);                  //文件夹大小是其中文件之和
             Assert.Equal("top.txt", root.Nodes.OfType<CountObject>().Single().FileName);
