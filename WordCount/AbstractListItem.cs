@@ -31,9 +31,9 @@ namespace WordCount
 
 
         public abstract void clearState();
-        public abstract int compareNode(AbstractListItem fileNode2, int sortColumnType);
+        public abstract int compareNode(AbstractListItem listNode, int sortColumnType);
         public abstract void count(Tools.Progressor<string> progressWatcher);
-        public abstract string getFieldStringByType(int filedType);
+        public abstract string getFieldStringByType(int fieldType);
 
     }
 }

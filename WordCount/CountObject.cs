@@ -215,9 +215,9 @@ namespace WordCount
 
         }
 
-        public override string getFieldStringByType(int filedType)
+        public override string getFieldStringByType(int fieldType)
         {
-            switch (filedType)
+            switch (fieldType)
             {
                 case FIELD_FILE_NAME: return fileName;
                 case FIELD_EXTENSION: return extension;

@@ -225,9 +225,9 @@ namespace WordCount
 		/// Only code 2 (name) and code 5 (size string) return text. Every other code, the count
 		/// columns included, returns null.
 		/// </summary>
-		public override string getFieldStringByType(int filedType)
+		public override string getFieldStringByType(int fieldType)
 		{
-			switch(filedType)
+			switch(fieldType)
 			{
 				case 2: return FullPathName;
 				case 3: return null;
