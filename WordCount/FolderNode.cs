@@ -168,39 +168,39 @@ namespace WordCount
 		{
 			if (listNode is FolderNode)
 			{
-				FolderNode node1 = (FolderNode)listNode;
+				FolderNode folderNode = (FolderNode)listNode;
 				switch(sortColumnType)
 				{
 					case 2:			// File name
-						return StrCmpLogicalW(this.FullPathName , node1.FullPathName);
+						return StrCmpLogicalW(this.FullPathName , folderNode.FullPathName);
                     case 3:			// Description
 						return 0;
 					case 4:			// Size bytes
-						return fileSize.CompareTo(node1.fileSize);
+						return fileSize.CompareTo(folderNode.fileSize);
 					// Column 5 shows the formatted string but sorts by the byte count, so sizes
 					// order numerically, not alphabetically by their text.
 					case 5:			// Size string
-						return fileSize.CompareTo(node1.fileSize);
+						return fileSize.CompareTo(folderNode.fileSize);
 					case 6:			// Create time
 						return 0;
 					case 7:			// Create Date
 						return 0;
 					case 8:			// Create DateTime
-						return this.fileCreateDatetime.CompareTo(node1.fileCreateDatetime);
+						return this.fileCreateDatetime.CompareTo(folderNode.fileCreateDatetime);
 					case 10:		// Revised Date
-						return fileRevDatetime.CompareTo(node1.fileRevDatetime);
+						return fileRevDatetime.CompareTo(folderNode.fileRevDatetime);
 					case 11:		// Status
-						return StatusText.CompareTo(node1.StatusText);
+						return StatusText.CompareTo(folderNode.StatusText);
 					case 12:		// page
-						return pageCount.CompareTo(node1.pageCount);
+						return pageCount.CompareTo(folderNode.pageCount);
 					case 13:		// en
-						return nonAsianWordCount.CompareTo(node1.nonAsianWordCount);
+						return nonAsianWordCount.CompareTo(folderNode.nonAsianWordCount);
 					case 14:		// zh
-						return asianWordCount.CompareTo(node1.asianWordCount);
+						return asianWordCount.CompareTo(folderNode.asianWordCount);
 					case 15:		// 总字数
-						return totalWordCount.CompareTo(node1.totalWordCount);
+						return totalWordCount.CompareTo(folderNode.totalWordCount);
 					case 16:		// 字符
-						return characterCount.CompareTo(node1.characterCount);
+						return characterCount.CompareTo(folderNode.characterCount);
 				}
 			}
 			return 0;
