@@ -171,35 +171,35 @@ namespace WordCount
 				FolderNode folderNode = (FolderNode)listNode;
 				switch(sortColumnType)
 				{
-					case 2:			// File name
+					case FIELD_FILE_NAME:			// File name
 						return StrCmpLogicalW(this.FullPathName , folderNode.FullPathName);
                     case 3:			// Description
 						return 0;
-					case 4:			// Size bytes
+					case FIELD_FILE_SIZE:			// Size bytes
 						return fileSize.CompareTo(folderNode.fileSize);
 					// Column 5 shows the formatted string but sorts by the byte count, so sizes
 					// order numerically, not alphabetically by their text.
-					case 5:			// Size string
+					case FIELD_FILE_SIZE_STR:			// Size string
 						return fileSize.CompareTo(folderNode.fileSize);
 					case 6:			// Create time
 						return 0;
 					case 7:			// Create Date
 						return 0;
-					case 8:			// Create DateTime
+					case FIELD_FILE_CREATE_DATETIME:			// Create DateTime
 						return this.fileCreateDatetime.CompareTo(folderNode.fileCreateDatetime);
-					case 10:		// Revised Date
+					case FIELD_FILE_REV_DATETIME:		// Revised Date
 						return fileRevDatetime.CompareTo(folderNode.fileRevDatetime);
-					case 11:		// Status
+					case FIELD_STATUS_TEXT:		// Status
 						return StatusText.CompareTo(folderNode.StatusText);
-					case 12:		// page
+					case FIELD_PAGE_COUNT:		// page
 						return pageCount.CompareTo(folderNode.pageCount);
-					case 13:		// en
+					case FIELD_NON_ASIAN_COUNT:		// en
 						return nonAsianWordCount.CompareTo(folderNode.nonAsianWordCount);
-					case 14:		// zh
+					case FIELD_ASIAN_COUNT:		// zh
 						return asianWordCount.CompareTo(folderNode.asianWordCount);
-					case 15:		// 总字数
+					case FIELD_TOTAL_COUNT:		// 总字数
 						return totalWordCount.CompareTo(folderNode.totalWordCount);
-					case 16:		// 字符
+					case FIELD_CHAR_COUNT:		// 字符
 						return characterCount.CompareTo(folderNode.characterCount);
 				}
 			}
@@ -229,20 +229,20 @@ namespace WordCount
 		{
 			switch(fieldType)
 			{
-				case 2: return FullPathName;
+				case FIELD_FILE_NAME: return FullPathName;
 				case 3: return null;
-				case 4: return  null;
-				case 5: return  FileSizeStr;
+				case FIELD_FILE_SIZE: return  null;
+				case FIELD_FILE_SIZE_STR: return  FileSizeStr;
 				case 6: return  null;
 				case 7: return  null;
-				case 8: return  null;
-				case 10: return  null;
-				case 11: return  null;
-                case 12: return null;
-                case 13: return null;
-                case 14: return null;
-                case 15: return null;
-                case 16: return null;
+				case FIELD_FILE_CREATE_DATETIME: return  null;
+				case FIELD_FILE_REV_DATETIME: return  null;
+				case FIELD_STATUS_TEXT: return  null;
+                case FIELD_PAGE_COUNT: return null;
+                case FIELD_NON_ASIAN_COUNT: return null;
+                case FIELD_ASIAN_COUNT: return null;
+                case FIELD_TOTAL_COUNT: return null;
+                case FIELD_CHAR_COUNT: return null;
 				default: return null;
 			}
 		}
