@@ -216,7 +216,7 @@ namespace WordCount
         /// 判断TreeModel中是否有节点
         /// </summary>
         /// <returns></returns>
-        public bool isEmpty()
+        public bool hasNodes()
         {
             return Root.Nodes.Count > 0 ? true : false;
         }
