@@ -2,7 +2,7 @@ using Aga.Controls.Tree;
 
 namespace WordCount
 {
-    public interface IOSANode
+    public interface IClearableNode
     {
         void clearState();
     }
@@ -10,7 +10,7 @@ namespace WordCount
 
 
 
-    public abstract class AbstractListItem : Node,IOSANode
+    public abstract class AbstractListItem : Node,IClearableNode
     {
         public const int FIELD_FULL_PATH_NAME = 1;
         public const int FIELD_FILE_NAME = 2;

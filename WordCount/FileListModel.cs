@@ -43,9 +43,9 @@ namespace WordCount
             //遍历root找到集合才行，然后完成这个结构
             foreach (Node n in Root.Nodes)
             {
-                if (n is IOSANode)
+                if (n is IClearableNode)
                 {
-                    ((IOSANode)n).clearState();
+                    ((IClearableNode)n).clearState();
                 }
             }
         }
