@@ -19,13 +19,13 @@ namespace WordCount
                 return "";
             }
             String content = "";
-            FileStream FileStreamOneParam=null;
+            FileStream fileStream=null;
             try
             {
                 countObject.StatusText1 = "正在识别图片中的文字";
                 progressWatcher.Report("正在识别图片中的文字");               
-                FileStreamOneParam = new FileStream(countObject.FullPathName, FileMode.Open, FileAccess.Read);
-                Image img = Image.FromStream(FileStreamOneParam);
+                fileStream = new FileStream(countObject.FullPathName, FileMode.Open, FileAccess.Read);
+                Image img = Image.FromStream(fileStream);
                 content = OcrManager.getInstance().doOCR(img, progressWatcher, countObject.FullPathName);
                 img.Dispose();
                 if (content!=null&&!content.Equals(""))
@@ -38,16 +38,16 @@ namespace WordCount
                     progressWatcher.Report("图片中未扫描到文字");
                     System.Threading.Thread.Sleep(2000);
                 }
-                if (FileStreamOneParam != null)
+                if (fileStream != null)
                 {
-                    FileStreamOneParam.Close();
+                    fileStream.Close();
                 }                
             }
             catch (Exception)
             {
-                if (FileStreamOneParam != null)
+                if (fileStream != null)
                 {
-                    FileStreamOneParam.Close();
+                    fileStream.Close();
                 }
                 countObject.StatusText1 = "文件可能正被别的程序编辑,已跳过";
                 progressWatcher.Report("文件可能正被别的程序编辑,已跳过");
