@@ -35,13 +35,13 @@ namespace WordCount
                 NodeCollection columnNodes = doc.GetChildNodes(NodeType.Shape, true);
                 for (int i = 0; i < columnNodes.Count; i++)
                 {
-                    Aspose.Words.Drawing.Shape uu = (Aspose.Words.Drawing.Shape)columnNodes[i];
-                    if (uu.HasImage)
+                    Aspose.Words.Drawing.Shape shape = (Aspose.Words.Drawing.Shape)columnNodes[i];
+                    if (shape.HasImage)
                     {
                         String status = "正在识别文档中图片里的文字 " + (i+1) + " / " + columnNodes.Count;
                         countObject.StatusText1 = status;
                         progressWatcher.Report(status);
-                        System.Drawing.Image img = uu.ImageData.ToImage();
+                        System.Drawing.Image img = shape.ImageData.ToImage();
                         String ocrResult = OcrManager.getInstance().doOCR(img, progressWatcher, countObject.FullPathName);
                         img.Dispose();
                         if (ocrResult != null && !ocrResult.Equals(""))
@@ -83,13 +83,13 @@ namespace WordCount
                     NodeCollection columnNodes = doc.GetChildNodes(NodeType.Shape, true);
                     for (int i = 0; i < columnNodes.Count; i++)
                     {
-                        Aspose.Words.Drawing.Shape uu = (Aspose.Words.Drawing.Shape)columnNodes[i];
-                        if (uu.HasImage)
+                        Aspose.Words.Drawing.Shape shape = (Aspose.Words.Drawing.Shape)columnNodes[i];
+                        if (shape.HasImage)
                         {
                             String status = "正在识别文档中图片里的文字 " + (i+1) + " / " + columnNodes.Count;
                             countObject.StatusText1 = status;
                             progressWatcher.Report(status);
-                            System.Drawing.Image img = uu.ImageData.ToImage();
+                            System.Drawing.Image img = shape.ImageData.ToImage();
                             String ocrResult = OcrManager.getInstance().doOCR(img, progressWatcher, countObject.FullPathName);
                             img.Dispose();
                             if (ocrResult != null && !ocrResult.Equals(""))
