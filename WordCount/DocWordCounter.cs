@@ -32,13 +32,13 @@ namespace WordCount
             //OCR for pictures, the difference between Aspose.Words and wps is that we have to do the ocr first
             if (IniHelper.GetValue("COUNT_TYPE", "doOCR").Equals("yes"))
             {
-                NodeCollection columnNodes = doc.GetChildNodes(NodeType.Shape, true);
-                for (int i = 0; i < columnNodes.Count; i++)
+                NodeCollection shapeNodes = doc.GetChildNodes(NodeType.Shape, true);
+                for (int i = 0; i < shapeNodes.Count; i++)
                 {
-                    Aspose.Words.Drawing.Shape shape = (Aspose.Words.Drawing.Shape)columnNodes[i];
+                    Aspose.Words.Drawing.Shape shape = (Aspose.Words.Drawing.Shape)shapeNodes[i];
                     if (shape.HasImage)
                     {
-                        String status = "正在识别文档中图片里的文字 " + (i+1) + " / " + columnNodes.Count;
+                        String status = "正在识别文档中图片里的文字 " + (i+1) + " / " + shapeNodes.Count;
                         countObject.StatusText1 = status;
                         progressWatcher.Report(status);
                         System.Drawing.Image img = shape.ImageData.ToImage();
@@ -80,13 +80,13 @@ namespace WordCount
                 doc = new Document(countObject.FullPathName);
                 if (IniHelper.GetValue("COUNT_TYPE", "doOCR").Equals("yes"))
                 {
-                    NodeCollection columnNodes = doc.GetChildNodes(NodeType.Shape, true);
-                    for (int i = 0; i < columnNodes.Count; i++)
+                    NodeCollection shapeNodes = doc.GetChildNodes(NodeType.Shape, true);
+                    for (int i = 0; i < shapeNodes.Count; i++)
                     {
-                        Aspose.Words.Drawing.Shape shape = (Aspose.Words.Drawing.Shape)columnNodes[i];
+                        Aspose.Words.Drawing.Shape shape = (Aspose.Words.Drawing.Shape)shapeNodes[i];
                         if (shape.HasImage)
                         {
-                            String status = "正在识别文档中图片里的文字 " + (i+1) + " / " + columnNodes.Count;
+                            String status = "正在识别文档中图片里的文字 " + (i+1) + " / " + shapeNodes.Count;
                             countObject.StatusText1 = status;
                             progressWatcher.Report(status);
                             System.Drawing.Image img = shape.ImageData.ToImage();
