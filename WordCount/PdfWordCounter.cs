@@ -141,8 +141,8 @@ namespace WordCount
             } 
             else if (type.Equals(EventType.RENDER_IMAGE))
             {
-                ImageRenderInfo base64imageinfo=(ImageRenderInfo)data;
-                Stream memStream = new MemoryStream(base64imageinfo.GetImage().GetImageBytes());
+                ImageRenderInfo imageInfo=(ImageRenderInfo)data;
+                Stream memStream = new MemoryStream(imageInfo.GetImage().GetImageBytes());
                 Image imgg = Image.FromStream(memStream);
                 string resultOcr=OcrManager.getInstance().doOCR(imgg, progressWatcher, co==null?null:co.FullPathName);
                 if (resultOcr == null)//ocr fail
