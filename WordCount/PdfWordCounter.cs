@@ -143,8 +143,8 @@ namespace WordCount
             {
                 ImageRenderInfo imageInfo=(ImageRenderInfo)data;
                 Stream memStream = new MemoryStream(imageInfo.GetImage().GetImageBytes());
-                Image imgg = Image.FromStream(memStream);
-                string resultOcr=OcrManager.getInstance().doOCR(imgg, progressWatcher, co==null?null:co.FullPathName);
+                Image image = Image.FromStream(memStream);
+                string resultOcr=OcrManager.getInstance().doOCR(image, progressWatcher, co==null?null:co.FullPathName);
                 if (resultOcr == null)//ocr fail
                 {
                     errorOccured = true;
@@ -160,7 +160,7 @@ namespace WordCount
                     }
                 }
                 memStream.Close();
-                imgg.Dispose();
+                image.Dispose();
             }
         }
 
