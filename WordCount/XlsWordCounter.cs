@@ -128,10 +128,10 @@ namespace WordCount
             ArrayList labelList = axis.AxisLabels;
             if (labelList != null)
             {
-                IEnumerator ienumer = labelList.GetEnumerator();
-                while (ienumer.MoveNext())
+                IEnumerator labels = labelList.GetEnumerator();
+                while (labels.MoveNext())
                 {
-                    stringBuilder.Append(ienumer.Current.ToString()).Append("\n");
+                    stringBuilder.Append(labels.Current.ToString()).Append("\n");
                 }
             } 
             return stringBuilder.ToString();
