@@ -23,7 +23,7 @@ namespace WordCount
         {
             #region "统计字数"
             //针对util里的extract抽取出的字符串进行字数统计
-            countObject.StatusText1 = "正在计算字数";
+            countObject.StatusText = "正在计算字数";
             progressWatcher.Report("正在计算字数");
             int asianCount = 0;
             int nonAsianCount = 0;
@@ -56,14 +56,14 @@ namespace WordCount
 
         public virtual void count(CountObject countObject, Progressor<string> progressWatcher)
         {
-            if (!countObject.StatusText1.Equals("已统计"))//如果没被统计过，则统计内容字数
+            if (!countObject.StatusText.Equals("已统计"))//如果没被统计过，则统计内容字数
             {
                 countObject.clearState();
                 string extractedText = extractContent(countObject,progressWatcher);
                 if (extractedText != null && !extractedText.Equals(""))
                 {
                     wordCount(countObject, extractedText, progressWatcher);
-                    countObject.StatusText1 = "已统计";
+                    countObject.StatusText = "已统计";
                     progressWatcher.Report("已统计");
                 }
             }

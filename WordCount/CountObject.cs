@@ -33,7 +33,7 @@ namespace WordCount
         private string fileRevDatetimeStr;
 
         //计数属性
-        private String StatusText = "未统计";
+        private String statusText = "未统计";
         private int pageCount;//页数
         private int nonAsianWordCount;
         private int asianWordCount;
@@ -67,7 +67,7 @@ namespace WordCount
         public int ObjectType { get => objectType; set => objectType = value; }
         public DateTime FileRevDatetime { get => fileRevDatetime; set => fileRevDatetime = value; }
         public string FileRevDatetimeStr { get => fileRevDatetimeStr; set => fileRevDatetimeStr = value; }
-        public string StatusText1 { get => StatusText; set => StatusText = value; }
+        public string StatusText { get => statusText; set => statusText = value; }
         public string OcrText { get => ocrText; set => ocrText = value; }
 
         public CountObject(String wholeFilePathName)
@@ -86,7 +86,7 @@ namespace WordCount
 
             fileRevDatetime = fileInfo.LastWriteTime;
             fileRevDatetimeStr = FileRevDatetime.ToString("yyyy-MM-dd HH:mm:ss");
-            StatusText = "未统计";
+            statusText = "未统计";
             ocrText = "";
 
             if (extension.Equals(".doc"))
@@ -140,7 +140,7 @@ namespace WordCount
 
         public override void clearState()
         {
-            StatusText1 = "";
+            StatusText = "";
             AsianWordCount = NonAsianWordCount = CharacterCount
                 = PageCount = TotalWordCount = 0;
             ocrText = "";
@@ -161,7 +161,7 @@ namespace WordCount
                     case FIELD_OBJECT_TYPE: return objectType.CompareTo(countObject.objectType);
                     case FIELD_FILE_CREATE_DATETIME: return fileCreateDatetime.CompareTo(countObject.fileCreateDatetime);
                     case FIELD_FILE_REV_DATETIME: return fileRevDatetime.CompareTo(countObject.fileRevDatetime);
-                    case FIELD_STATUS_TEXT: return StatusText.CompareTo(countObject.StatusText);
+                    case FIELD_STATUS_TEXT: return statusText.CompareTo(countObject.statusText);
                     case FIELD_PAGE_COUNT: return pageCount.CompareTo(countObject.pageCount);
                     case FIELD_NON_ASIAN_COUNT: return nonAsianWordCount.CompareTo(countObject.nonAsianWordCount);
                     case FIELD_ASIAN_COUNT: return asianWordCount.CompareTo(countObject.asianWordCount);
@@ -180,22 +180,22 @@ namespace WordCount
             try
             {
                 wordCounter.count(this, progressWatcher);
-                if (StatusText == null || StatusText.Equals(""))
+                if (statusText == null || statusText.Equals(""))
                 {
-                    StatusText = "已统计";
+                    statusText = "已统计";
                 }
             }
             catch (Exception)
             {
                 clearState();
-                StatusText = "出错跳过";
+                statusText = "出错跳过";
             }
         }
         public override string ToString()
         {
             return FullPathName + "\t" + fileSizeStr + "\t" + TotalWordCount.ToString() + "\t" + CharacterCount.ToString() + "\t"
                 + NonAsianWordCount.ToString() + "\t" + AsianWordCount.ToString() + "\t" + PageCount.ToString() + "\t"
-                + StatusText1 + "\t" + FileRevDatetimeStr;
+                + StatusText + "\t" + FileRevDatetimeStr;
 
         }
 
@@ -227,7 +227,7 @@ namespace WordCount
                 case FIELD_OBJECT_TYPE: return objectType.ToString();
                 case FIELD_FILE_CREATE_DATETIME: return fileCreateDatetime.ToString();
                 case FIELD_FILE_REV_DATETIME: return fileRevDatetime.ToString();
-                case FIELD_STATUS_TEXT: return StatusText;
+                case FIELD_STATUS_TEXT: return statusText;
                 case FIELD_PAGE_COUNT: return pageCount.ToString();
                 case FIELD_NON_ASIAN_COUNT: return nonAsianWordCount.ToString();
                 case FIELD_ASIAN_COUNT: return asianWordCount.ToString();

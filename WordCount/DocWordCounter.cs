@@ -24,7 +24,7 @@ namespace WordCount
                 doc = new Document(countObject.FullPathName);
             }catch(Exception)
             {
-                countObject.StatusText1 = "文档正被别的程序编辑,已跳过";
+                countObject.StatusText = "文档正被别的程序编辑,已跳过";
                 progressWatcher.Report("文档正被别的程序编辑,已跳过");
                 System.Threading.Thread.Sleep(3000);
                 return null;
@@ -39,7 +39,7 @@ namespace WordCount
                     if (shape.HasImage)
                     {
                         String status = "正在识别文档中图片里的文字 " + (i+1) + " / " + shapeNodes.Count;
-                        countObject.StatusText1 = status;
+                        countObject.StatusText = status;
                         progressWatcher.Report(status);
                         System.Drawing.Image img = shape.ImageData.ToImage();
                         String ocrResult = OcrManager.getInstance().doOCR(img, progressWatcher, countObject.FullPathName);
@@ -53,7 +53,7 @@ namespace WordCount
                 }
             }
             //get the content from fields and the document body
-            countObject.StatusText1 = "正在读取文档中的文字";
+            countObject.StatusText = "正在读取文档中的文字";
             progressWatcher.Report("正在读取文档中的文字");
             IEnumerator fields = doc.Range.Fields.GetEnumerator();
             while (fields.MoveNext())
@@ -87,7 +87,7 @@ namespace WordCount
                         if (shape.HasImage)
                         {
                             String status = "正在识别文档中图片里的文字 " + (i+1) + " / " + shapeNodes.Count;
-                            countObject.StatusText1 = status;
+                            countObject.StatusText = status;
                             progressWatcher.Report(status);
                             System.Drawing.Image img = shape.ImageData.ToImage();
                             String ocrResult = OcrManager.getInstance().doOCR(img, progressWatcher, countObject.FullPathName);
@@ -103,14 +103,14 @@ namespace WordCount
                 }
             }catch(Exception)
             {
-                countObject.StatusText1 = "文件已被占用，请先关闭其他程序";
+                countObject.StatusText = "文件已被占用，请先关闭其他程序";
                 progressWatcher.Report("文件已被占用，请先关闭其他程序");
                 return false;
             }
 
 
             //count the words with the Word engine
-            countObject.StatusText1 = "正在读取文档中的文字";
+            countObject.StatusText = "正在读取文档中的文字";
             progressWatcher.Report("正在读取文档中的文字");
             try
             {
@@ -128,7 +128,7 @@ namespace WordCount
                     ref Nothing, ref Nothing, ref Nothing, ref Nothing);
                 
                 
-                countObject.StatusText1 = "正在统计字数";
+                countObject.StatusText = "正在统计字数";
                 progressWatcher.Report("正在统计字数");
                 int CharacterCount = oDoc.ComputeStatistics(Word.WdStatistic.wdStatisticCharacters, true);
                 countObject.CharacterCount = countObject.CharacterCount + CharacterCount;
@@ -151,7 +151,7 @@ namespace WordCount
             catch (Exception)
             {
                 countObject.clearState();
-                countObject.StatusText1 = "Word引擎打开失败，请重新安装Microsoft Office";
+                countObject.StatusText = "Word引擎打开失败，请重新安装Microsoft Office";
                 progressWatcher.Report("Word引擎打开失败，请重新安装Microsoft Office");
                 return false;
             }
@@ -171,14 +171,14 @@ namespace WordCount
         #endregion
         public override void count(CountObject countObject, Progressor<String> progressWatcher)
         {
-            if (!countObject.StatusText1.Equals("已统计"))
+            if (!countObject.StatusText.Equals("已统计"))
             {
                 countObject.clearState();
                 if (IniHelper.GetValue("COUNT_TYPE", "doc").Equals("native"))
                 {
                     if (microsoftWordCount(countObject, progressWatcher))
                     {
-                        countObject.StatusText1 = "已统计";
+                        countObject.StatusText = "已统计";
                         progressWatcher.Report("已统计");
                     }
                 }
@@ -188,7 +188,7 @@ namespace WordCount
                     if (content != null)
                     {
                         wordCount(countObject, content, progressWatcher);
-                        countObject.StatusText1 = "已统计";
+                        countObject.StatusText = "已统计";
                         progressWatcher.Report("已统计");
                     }
                 }

@@ -25,7 +25,7 @@ namespace WordCount
 		private string fileSizeStr;
 		private DateTime fileCreateDatetime;
 		private DateTime fileRevDatetime;
-		private string StatusText = "";
+		private string statusText = "";
 		private System.Drawing.Image typeImage;
         private int nonAsianWordCount;
         private int asianWordCount;
@@ -136,15 +136,15 @@ namespace WordCount
 				fileRevDatetime=value;
 			}
 		}
-		public string StatusText1
+		public string StatusText
 		{
 			get
 			{
-				return StatusText;
+				return statusText;
 			}
 			set
 			{
-				StatusText=value;
+				statusText=value;
 			}
 		}
 
@@ -190,7 +190,7 @@ namespace WordCount
 					case FIELD_FILE_REV_DATETIME:		// Revised Date
 						return fileRevDatetime.CompareTo(folderNode.fileRevDatetime);
 					case FIELD_STATUS_TEXT:		// Status
-						return StatusText.CompareTo(folderNode.StatusText);
+						return statusText.CompareTo(folderNode.statusText);
 					case FIELD_PAGE_COUNT:		// page
 						return pageCount.CompareTo(folderNode.pageCount);
 					case FIELD_NON_ASIAN_COUNT:		// en
@@ -211,7 +211,7 @@ namespace WordCount
         /// </summary>
         public override void clearState()
         {
-            StatusText1 = "";
+            StatusText = "";
             CharacterCount = AsianWordCount = PageCount = TotalWordCount = 0;
         }
 

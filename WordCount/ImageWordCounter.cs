@@ -13,7 +13,7 @@ namespace WordCount
         {
             if (!LicenseService.HasSenior() || !OcrSettings.HasSelectedVendor || !IniHelper.GetValue("COUNT_TYPE", "doOCR").Equals("yes"))
             {
-                countObject.StatusText1 = "OCR 接口未开启，图片文字不计入统计";
+                countObject.StatusText = "OCR 接口未开启，图片文字不计入统计";
                 progressWatcher.Report("OCR 接口未开启，图片文字不计入统计");
                 countObject.PageCount = 1;
                 return "";
@@ -22,7 +22,7 @@ namespace WordCount
             FileStream fileStream=null;
             try
             {
-                countObject.StatusText1 = "正在识别图片中的文字";
+                countObject.StatusText = "正在识别图片中的文字";
                 progressWatcher.Report("正在识别图片中的文字");               
                 fileStream = new FileStream(countObject.FullPathName, FileMode.Open, FileAccess.Read);
                 Image img = Image.FromStream(fileStream);
@@ -34,7 +34,7 @@ namespace WordCount
                 }
                 else
                 {
-                    countObject.StatusText1 = "图片中未扫描到文字";
+                    countObject.StatusText = "图片中未扫描到文字";
                     progressWatcher.Report("图片中未扫描到文字");
                     System.Threading.Thread.Sleep(2000);
                 }
@@ -49,7 +49,7 @@ namespace WordCount
                 {
                     fileStream.Close();
                 }
-                countObject.StatusText1 = "文件可能正被别的程序编辑,已跳过";
+                countObject.StatusText = "文件可能正被别的程序编辑,已跳过";
                 progressWatcher.Report("文件可能正被别的程序编辑,已跳过");
                 content = "";
                 System.Threading.Thread.Sleep(2000);

@@ -54,7 +54,7 @@ namespace WordCount
                 {
                     reader.Close();
                 }
-                countObject.StatusText1 = "正被别的程序编辑或有密码保护,已跳过";
+                countObject.StatusText = "正被别的程序编辑或有密码保护,已跳过";
                 progressWatcher.Report("正被别的程序编辑或有密码保护,已跳过");
                 System.Threading.Thread.Sleep(3000);
                 return "";
@@ -67,7 +67,7 @@ namespace WordCount
                 for (int i = 0; i < numberOfPageInDocument && !errorOccured; i++)
                 {
                     String status = "正在识别文档中的普通文字及图片中文字 " + (i + 1) + " / " + numberOfPageInDocument;
-                    countObject.StatusText1 = status;
+                    countObject.StatusText = status;
                     progressWatcher.Report(status);
                     result.Clear();
                     lastStart = null;
@@ -77,7 +77,7 @@ namespace WordCount
             }catch(Exception)
             {
                 countObject.clearState();
-                countObject.StatusText1 = "内嵌图片解析故障";
+                countObject.StatusText = "内嵌图片解析故障";
                 progressWatcher.Report("内嵌图片解析故障");
                 sb.Clear();
                 errorOccured = true;

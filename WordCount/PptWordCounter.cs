@@ -18,7 +18,7 @@ namespace WordCount
             Presentation ppt = null; 
             try
             {
-                countObject.StatusText1 = "正在打开文档";
+                countObject.StatusText = "正在打开文档";
                 progressWatcher.Report("正在打开文档");
                 ppt = new Presentation(countObject.FullPathName);
             }
@@ -28,7 +28,7 @@ namespace WordCount
                 {
                     ppt.Dispose();
                 }
-                countObject.StatusText1 = "文档正被别的程序编辑,已跳过";
+                countObject.StatusText = "文档正被别的程序编辑,已跳过";
                 progressWatcher.Report("文档正被别的程序编辑,已跳过");
                 System.Threading.Thread.Sleep(3000);
                 return "";
@@ -38,7 +38,7 @@ namespace WordCount
                 for (int i = 0; i < ppt.Slides.Count; i++)
                 {
                     ISlide slide = ppt.Slides[i]; 
-                    countObject.StatusText1 = "正在读取";
+                    countObject.StatusText = "正在读取";
                     progressWatcher.Report("正在读取");
                     //将演讲者备注转文字
                     var notesSlide = slide.NotesSlideManager.NotesSlide;
@@ -71,7 +71,7 @@ namespace WordCount
             catch (Exception)
             {
                 countObject.clearState();
-                countObject.StatusText1 = "文档解析失败";
+                countObject.StatusText = "文档解析失败";
                 progressWatcher.Report("文档解析失败");
                 ppt.Dispose();
                 return "";
@@ -86,7 +86,7 @@ namespace WordCount
                     {
                         IPPImage img = Images[i];
                         String status = "正在读取文档中图片里的文字 " + (i + 1) + " / " + Images.Count;
-                        countObject.StatusText1 = status;
+                        countObject.StatusText = status;
                         progressWatcher.Report(status);
                         String ocrResult = OcrManager.getInstance().doOCR(img.SystemImage, progressWatcher, countObject.FullPathName);
                         if (ocrResult != null && !ocrResult.Equals(""))
@@ -99,7 +99,7 @@ namespace WordCount
                 catch(Exception)
                 {
                     countObject.clearState();
-                    countObject.StatusText1 = "文档中图片识别失败";
+                    countObject.StatusText = "文档中图片识别失败";
                     progressWatcher.Report("文档中图片识别失败");
                     result.Clear();
                 }

@@ -12,13 +12,13 @@ namespace WordCount
             String content = null;
             try
             {
-                countObject.StatusText1 = "正在读取文档中的文字";
+                countObject.StatusText = "正在读取文档中的文字";
                 progressWatcher.Report("正在读取文档中的文字");
                 content = File.ReadAllText(countObject.FullPathName, Encoding.Default);
             }
             catch (Exception)
             {
-                countObject.StatusText1 = "正被别的程序编辑,已跳过";
+                countObject.StatusText = "正被别的程序编辑,已跳过";
                 progressWatcher.Report("正被别的程序编辑,已跳过");
                 System.Threading.Thread.Sleep(3000);
                 content = "";

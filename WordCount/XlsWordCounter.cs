@@ -28,7 +28,7 @@ namespace WordCount
                 {
                     workBook.Dispose();
                 }
-                countObject.StatusText1 = "正被别的程序编辑,已跳过";
+                countObject.StatusText = "正被别的程序编辑,已跳过";
                 progressWatcher.Report("正被别的程序编辑,已跳过");
                 System.Threading.Thread.Sleep(3000);
                 return "";
@@ -39,7 +39,7 @@ namespace WordCount
                 {
                     Worksheet sheet = workBook.Worksheets[i];
                     String status = "正在读取文档中工作表里的文字 " + (i+1) + " / " + workBook.Worksheets.Count;
-                    countObject.StatusText1 = status;
+                    countObject.StatusText = status;
                     progressWatcher.Report(status);
 
                     //getting content from cells
@@ -84,7 +84,7 @@ namespace WordCount
                         {
                             Picture image = sheet.Pictures[j];
                             status = "正在识别文档中" +"第"+ (i + 1) + "个工作表里图片的文字 " + (j + 1) + " / " + sheet.Pictures.Count;
-                            countObject.StatusText1 = status;
+                            countObject.StatusText = status;
                             progressWatcher.Report(status);
                             Image img = null;
                             try
@@ -112,7 +112,7 @@ namespace WordCount
             catch (Exception e)
             {
                 countObject.clearState();
-                countObject.StatusText1 = "读取文件遇到错误:"+e.Message;
+                countObject.StatusText = "读取文件遇到错误:"+e.Message;
                 progressWatcher.Report("读取文件遇到错误:" + e.Message);
                 stringBuilder.Clear();
                 return stringBuilder.ToString();

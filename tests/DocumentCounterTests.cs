@@ -39,7 +39,7 @@ namespace WordCount.Tests
         public void DocumentCounted(string name, int chars, int asian, int nonAsian, int pages)
         {
             CountObject co = Count(Data(name));
-            Assert.Equal("已统计", co.StatusText1);
+            Assert.Equal("已统计", co.StatusText);
             Assert.Equal(chars, co.CharacterCount);
             Assert.Equal(asian, co.AsianWordCount);
             Assert.Equal(nonAsian, co.NonAsianWordCount);
@@ -63,7 +63,7 @@ namespace WordCount.Tests
                 co.count(new Progressor<string>(r => { lock (reports) reports.Add(r); }));
                 for (int i = 0; i < 50 && !HasPictureReport(reports); i++) Thread.Sleep(100);
                 Assert.True(HasPictureReport(reports));
-                Assert.Equal("已统计", co.StatusText1);
+                Assert.Equal("已统计", co.StatusText);
                 Assert.Equal("", co.OcrText);
             }
             finally
@@ -83,7 +83,7 @@ namespace WordCount.Tests
         [InlineData("bad.ppt", "文档正被别的程序编辑,已跳过")]
         public void UnopenableFileSkipped(string name, string status)
         {
-            Assert.Equal(status, Count(ToolsTests.TempFile(name, "不是文档 not a document")).StatusText1);
+            Assert.Equal(status, Count(ToolsTests.TempFile(name, "不是文档 not a document")).StatusText);
         }
     }
 }

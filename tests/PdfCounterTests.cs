@@ -19,7 +19,7 @@ namespace WordCount.Tests
         {
             //第1页 "Hello world 你好世界"，第2页 "字数统计 test"
             CountObject co = Count("pdf_mixed.pdf");
-            Assert.Equal("已统计", co.StatusText1);
+            Assert.Equal("已统计", co.StatusText);
             Assert.Equal(2, co.PageCount);
             Assert.Equal(8, co.AsianWordCount);
             Assert.Equal(3, co.NonAsianWordCount);    //中文按字计入，不再算进英文词
@@ -30,7 +30,7 @@ namespace WordCount.Tests
         [Fact]
         public void UnopenablePdfSkipped()
         {
-            Assert.Equal("正被别的程序编辑或有密码保护,已跳过", Count("pdf_broken.pdf").StatusText1);
+            Assert.Equal("正被别的程序编辑或有密码保护,已跳过", Count("pdf_broken.pdf").StatusText);
         }
 
         [Fact]

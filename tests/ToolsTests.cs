@@ -70,7 +70,7 @@ namespace WordCount.Tests
         {
             CountObject co = new CountObject(TempFile("a.txt", "one two three\n四五六"));
             co.count(new Progressor<string>(null));
-            Assert.Equal("已统计", co.StatusText1);
+            Assert.Equal("已统计", co.StatusText);
             Assert.Equal(3, co.AsianWordCount);
             Assert.Equal(3, co.NonAsianWordCount);        //"四五六" 已按字计入，不再算一个词
             Assert.Equal(6, co.TotalWordCount);
