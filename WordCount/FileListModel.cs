@@ -63,7 +63,7 @@ namespace WordCount
         /// <summary>
         /// 刷新当前的
         /// </summary>
-        public void RefreashCachedCountObjects()
+        public void RefreshCachedCountObjects()
         {
             cachedCountObjects = getLatestCountObjects();
         }

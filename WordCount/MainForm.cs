@@ -161,7 +161,7 @@ namespace WordCount
                 dlg.Shown += (s, e) => worker.Start();
                 dlg.ShowDialog(this);
             }
-            model.RefreashCachedCountObjects();
+            model.RefreshCachedCountObjects();
             RefreshList();
         }
 

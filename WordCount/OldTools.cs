@@ -51,7 +51,7 @@ namespace WordCount
         {
         }
 
-        public static void creatShortcut(string filename, string description)
+        public static void createShortcut(string filename, string description)
         {
             IShellLink sl = (IShellLink)new ShellLink();
             sl.SetPath(Process.GetCurrentProcess().MainModule.FileName);
@@ -153,7 +153,7 @@ namespace WordCount
             catch { }
 
             // ---------- 刷新当前版本快捷方式 ----------
-            creatShortcut(shortcutName, productName);
+            createShortcut(shortcutName, productName);
         }
 
         // ==================== 路径 / 文件工具 ====================

@@ -20,7 +20,7 @@ namespace WordCount
     {
         private readonly StringBuilder result = new StringBuilder();
         private CountObject co;
-        private bool errorOccured;
+        private bool errorOccurred;
         private Progressor<String> progressWatcher;
         private List<EventType> supportList = new List<EventType>();
         private iText.Kernel.Geom.Vector lastStart;
@@ -32,7 +32,7 @@ namespace WordCount
             {
                 supportList.Add(EventType.RENDER_IMAGE);
             }
-            errorOccured = false;
+            errorOccurred = false;
         }
         public override String extractContent(CountObject countObject, Progressor<String> progressWatcher)
         {
@@ -64,7 +64,7 @@ namespace WordCount
             //try once, if have error( caused by the iText.Kernel bug), ignore ocr
             try
             {
-                for (int i = 0; i < numberOfPageInDocument && !errorOccured; i++)
+                for (int i = 0; i < numberOfPageInDocument && !errorOccurred; i++)
                 {
                     String status = "正在识别文档中的普通文字及图片中文字 " + (i + 1) + " / " + numberOfPageInDocument;
                     countObject.StatusText = status;
@@ -80,14 +80,14 @@ namespace WordCount
                 countObject.StatusText = "内嵌图片解析故障";
                 progressWatcher.Report("内嵌图片解析故障");
                 sb.Clear();
-                errorOccured = true;
+                errorOccurred = true;
             }
             finally
             {
                 pdf.Close();
             }
             countObject.PageCount = numberOfPageInDocument;
-            return errorOccured?null:sb.ToString();
+            return errorOccurred?null:sb.ToString();
         }
         #region override
         public virtual void EventOccurred(IEventData data, EventType type)
@@ -147,7 +147,7 @@ namespace WordCount
                 string resultOcr=OcrManager.getInstance().doOCR(image, progressWatcher, co==null?null:co.FullPathName);
                 if (resultOcr == null)//ocr fail
                 {
-                    errorOccured = true;
+                    errorOccurred = true;
                     Console.WriteLine("ocr failed/n");
                 }
                 else
