@@ -6,9 +6,9 @@ namespace WordCount
 {
     abstract class AbstractWordCounter : InterfaceWordCounter
     {
-        public static InterfaceWordCounter makeCounter(int TYPE)
+        public static InterfaceWordCounter makeCounter(int objectType)
         {
-            switch (TYPE)
+            switch (objectType)
             {
                 case CountObject.TYPE_DOC: case CountObject.TYPE_DOCX: return new DocWordCounter();
                 case CountObject.TYPE_PDF: return new PdfWordCounter();
@@ -29,22 +29,22 @@ namespace WordCount
             int nonAsianCount = 0;
             int characterCount = 0;
             #region 计算字符数(统计不计空格的所有字符)
-            string r3 = @"[\u0021-\uFFFF]";
-            characterCount = Regex.Matches(extractedText, r3).Count;
+            string characterPattern = @"[\u0021-\uFFFF]";
+            characterCount = Regex.Matches(extractedText, characterPattern).Count;
             countObject.CharacterCount = characterCount;
 
             #endregion
 
             #region 计算中朝文字字数
             //Match属于中日韩文字
-            string r1 = @"[\u3000-\uD7FF\uF900-\uFAFF]";
-            asianCount = Regex.Matches(extractedText, r1).Count;
+            string asianPattern = @"[\u3000-\uD7FF\uF900-\uFAFF]";
+            asianCount = Regex.Matches(extractedText, asianPattern).Count;
             countObject.AsianWordCount = asianCount;
             #endregion
             #region 计算其余字数
             //计算\S字母数
-            string r2 = @"[^\s\u3000-\uD7FF\uF900-\uFAFF]+";
-            nonAsianCount = Regex.Matches(extractedText, r2).Count;
+            string nonAsianPattern = @"[^\s\u3000-\uD7FF\uF900-\uFAFF]+";
+            nonAsianCount = Regex.Matches(extractedText, nonAsianPattern).Count;
             countObject.NonAsianWordCount = nonAsianCount;
             #endregion
             countObject.TotalWordCount = asianCount + nonAsianCount;//总和
