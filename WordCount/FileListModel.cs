@@ -108,10 +108,10 @@ namespace WordCount
             sortColumnType = CountObject.getTypeByLabel(column.Header);//获取当前点击column对应的排序方式
             if (sortColumnType == 0) return;//指向一个不能排序的列
             this.sortColumn = column;//获取当前排序的列
-            selectSort(Root.Nodes);
+            insertionSort(Root.Nodes);
         }
 
-        private void selectSort(Collection<Node> nodes)//老师的方法
+        private void insertionSort(Collection<Node> nodes)//老师的方法
         {
             for (int i = 0; i < nodes.Count; i++)
             {
@@ -132,7 +132,7 @@ namespace WordCount
                 //继续递归
                 if (!nodes[i].IsLeaf)
                 {
-                    selectSort(nodes[i].Nodes);
+                    insertionSort(nodes[i].Nodes);
                 }
 
             }
