@@ -118,13 +118,13 @@ namespace WordCount
                 Word.Application oWord = GetWordAppInstance();
                 oWord.Documents.Add(ref Nothing, ref Nothing, ref Nothing, ref Nothing);
                 object openpath = countObject.FullPathName;
-                object isUpdateLinks = true;
-                object isReadonly = false;
+                object readOnly = true;
+                object visible = false;
 
                 Word._Document oDoc = oWord.Documents.Open(
-                    ref openpath, ref Nothing, ref isUpdateLinks, ref Nothing, 
+                    ref openpath, ref Nothing, ref readOnly, ref Nothing, 
                     ref Nothing, ref Nothing, ref Nothing, ref Nothing, 
-                    ref Nothing, ref Nothing, ref Nothing, ref isReadonly, 
+                    ref Nothing, ref Nothing, ref Nothing, ref visible, 
                     ref Nothing, ref Nothing, ref Nothing, ref Nothing);
                 
                 
