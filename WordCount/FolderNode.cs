@@ -208,11 +208,15 @@ namespace WordCount
         /// <summary>
         /// Empties the status and sets the character, Asian, page and total counts to zero before a
         /// new count.
+        /// The rows under the folder, in folders inside it too, are cleared the same way.
         /// </summary>
         public override void clearState()
         {
             StatusText = "";
             CharacterCount = AsianWordCount = PageCount = TotalWordCount = 0;
+            foreach (Aga.Controls.Tree.Node n in Nodes)
+                if (n is IClearableNode)
+                    ((IClearableNode)n).clearState();
         }
 
         /// <summary>

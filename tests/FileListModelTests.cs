@@ -79,6 +79,20 @@ namespace WordCount.Tests
             Assert.IsType<FolderNode>(model.getRootNode().Nodes[1]);
         }
 
+        [Fact]
+        public void ClearAllStatStateClearsRowsInsideFolders()
+        {
+            string dir = MakeDir("a.txt", "one two 三四", "sub/b2.txt", "one two three 四五六", "sub/deep/b10.txt", "alpha beta");
+            FileListModel model = EmptyModel();
+            model.addItemsByFolder(model.getRootNode(), dir);
+            foreach (CountObject co in model.getLatestCountObjects()) co.count(new WordCount.Tools.Progressor<string>(null));
+            Assert.All(model.getLatestCountObjects(), co => Assert.Equal("已统计", co.StatusText));
+
+            model.clearAllStatState();
+            Assert.Equal(3, model.getLatestCountObjects().Count);
+            Assert.All(model.getLatestCountObjects(), co => { Assert.Equal("", co.StatusText); Assert.Equal(0, co.TotalWordCount); });
+        }
+
         internal static string[] Names(FileListModel model)
         {
             return model.getRootNode().Nodes.Cast<CountObject>().Select(c => c.FileName).ToArray();
